@@ -174,6 +174,13 @@ namespace ValreVio
 
 		public void AssetMoved( AssetFileInfo assetBefore, AssetFileInfo assetAfter )
 		{
+			if( CheckImageSupport( assetAfter.FullName ) )
+			{
+				// The cache entry follows the file to its new path, and the entry under the old
+				// path is queued like a modified one.
+				m_cache.Move( assetBefore.FullName, assetAfter.FullName );
+				TryRemove( assetBefore.FullName );
+			}
 		}
 
 		private void AddEntry( Entry entry )
@@ -345,7 +352,8 @@ namespace ValreVio
 							// tile index (number minus 1000) drives the row count, and its last
 							// digit, with 0 read as ten, drives the column count. For example,
 							// tiles 1001, 1002 and 1012 give maxU1 12 and last digits up to 2, so
-							// the grid is 2 wide and 12/10+1 = 2 high.
+							// the grid is 2 wide and (12-1)/10+1 = 2 high; tiles 1001 to
+							// 1010 make one row.
 							if( int.TryParse( remainingString.Substring( remainingString.Length - 4, 4 ), out u ) && u >= 1001 && u <= 1999 )
 							{
 								u -= 1000;
@@ -407,7 +415,7 @@ namespace ValreVio
 				}
 
 				// Only the largest indices matter, so gaps in a set do not shrink the grid.
-				int MapHeight = udim ? ( maxU1 / 10 + 1 ) : maxV;
+				int MapHeight = udim ? ( ( maxU1 - 1 ) / 10 + 1 ) : maxV;
 				int MapWidth = maxV1;
 
 				// A single tile leaves the outputs at None and 1x1.

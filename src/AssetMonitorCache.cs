@@ -156,8 +156,11 @@ namespace ValreVio
 			Entry entry = null;
 			if( m_entries.TryGetValue( path, out entry ) )
 			{
-				// Only the path, GUID and timestamp are refreshed; the checksum is kept.
+				// Only the path, GUID and timestamp are refreshed; the checksum is kept. The
+				// entry is re-keyed, so Fetch finds it under the new path.
 				entry.Move( newPath );
+				m_entries.Remove( path );
+				m_entries[ newPath ] = entry;
 			}
 		}
 

@@ -134,9 +134,9 @@ namespace ValreVio
 			// The level checks run in ascending order, so the highest matching level wins: for
 			// example, High gives 512 × 1024 = 524,288 per side.
 			int maxSize = 128 * 1024;
-			if (asset.HardwareLevel >= VTHardware.Medium) maxSize = 256 * 1024;
-			if (asset.HardwareLevel >= VTHardware.High) maxSize = 512 * 1024;
-			if (asset.HardwareLevel >= VTHardware.Advanced) maxSize = 2048 * 1024;
+			if (asset.HardwareLevel >= HardwareLevel.Standard) maxSize = 256 * 1024;
+			if (asset.HardwareLevel >= HardwareLevel.High) maxSize = 512 * 1024;
+			if (asset.HardwareLevel >= HardwareLevel.UltraHigh) maxSize = 2048 * 1024;
 
 			bool userCanceled = false;
 			// Set after the asset grows, so that the new size is logged once, when a pack finally

@@ -194,9 +194,9 @@ namespace ValreVio
 					newerAsset.m_materialFolders.Clear();
 					newerAsset.UpdateProperties();
 					newerAsset.RequestRebuild();
-					UpdateResetAsset( asset );
+					UpdateResetAsset( newerAsset );
 
-					Instance.BuildCheck( asset );
+					Instance.BuildCheck( newerAsset );
 					break;
 				}
 			}

@@ -145,7 +145,8 @@ namespace ValreVio
 				else if (!Directory.Exists(targetCacheFolder)) {
 					Debug.LogWarning("[ValreVio] Cache folder change failed. Invalid folder selected.");
 				}
-				else if (current != targetCacheFolder) {
+				// Both absolute, so choosing the current folder again moves nothing.
+				else if (currentCacheFolder.TrimEnd('/') != targetCacheFolder.TrimEnd('/')) {
 					bool wasStarted = false;
 					// The manager is stopped while files move and restarted afterwards only if it
 					// was running before.

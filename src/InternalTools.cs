@@ -159,27 +159,29 @@ namespace ValreVio
 			GUILayout.Space(m_baseMargin);
 			GUILayout.FlexibleSpace();
 
-			// Two passes: count the named layers first to size the array, then fill it in layer
-			// order.
+			// Two passes: count the named layers first to size the arrays, then fill them in layer
+			// order with each name and its layer number.
 			int nonEmptyDef = 0;
 			for (int i = 0; i < 32; i++) {
 				nonEmptyDef += (string.IsNullOrEmpty(LayerMask.LayerToName(i)) ? 0 : 1);
 			}
 
 			string[] layerDef = new string[nonEmptyDef];
+			int[] layerNumbers = new int[nonEmptyDef];
 			int index = 0;
 			for (int i = 0; i < 32; i++) {
 				string name = LayerMask.LayerToName(i);
 				if (!string.IsNullOrEmpty(name)) {
+					layerNumbers[index] = i;
 					layerDef[index++] = name;
 				}
 			}
 
 			GUILayout.BeginVertical();
 			GUILayout.Space(m_baseMargin);
-			// The popup index is a position in the named-layers list, not a layer number, so the
-			// two match only while no unnamed layer comes before the chosen one.
-			m_layer = (LayerMask)EditorGUILayout.Popup((int)m_layer, layerDef, GUILayout.Width(100));
+			// The popup gives the layer number of the chosen name, whatever unnamed layers come
+			// before it.
+			m_layer = (LayerMask)EditorGUILayout.IntPopup("", (int)m_layer, layerDef, layerNumbers, GUILayout.Width(100));
 			GUILayout.Space(m_baseMargin);
 			GUILayout.EndVertical();
 

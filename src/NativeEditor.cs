@@ -8,7 +8,7 @@ namespace ValreVio
 		public const string Module = "ValreVioNativeEditor";
 
 		/// <summary>
-		/// Pack = 1 with no padding: two UInt32 pairs then two Int64 values, 24 bytes, matching the
+		/// Pack = 1 with no padding: four UInt32, two Int64 and one UInt32 values, 36 bytes, matching the
 		/// native layout.
 		/// </summary>
 		[StructLayout(LayoutKind.Sequential, Pack = 1)]
@@ -20,6 +20,7 @@ namespace ValreVio
 			public UInt32 pageTotalCount;
 			public Int64 compressedSize;
 			public Int64 blockCount;
+			public UInt32 userCanceled;
 		};
 
 		public enum BuildState

@@ -13,6 +13,20 @@ namespace ValreVio
 	{
 		public delegate bool OnCollectMaterial( Material material, int index, int count, System.Object userData );
 
+		/// <summary>
+		/// Calls the delegate for every material asset of the project until it returns false.
+		/// </summary>
+		public static void IterateMaterials( OnCollectMaterial onCollect, System.Object userData )
+		{
+			string[] guids = AssetDatabase.FindAssets( "t:Material" );
+			for ( int i = 0; i < guids.Length; i++ )
+			{
+				Material mat = AssetDatabase.LoadAssetAtPath( AssetDatabase.GUIDToAssetPath( guids[ i ] ), typeof( Material ) ) as Material;
+				if ( mat != null && !onCollect( mat, i, guids.Length, userData ) )
+					break;
+			}
+		}
+
 		public enum FilterObjectType
 		{
 			Invalid = 0 ,
@@ -120,10 +134,10 @@ namespace ValreVio
 				{
 					foreach ( var folder in searchPaths )
 					{
-						// This break stops the scan of the remaining folders as soon as one folder
-						// is longer than the path, whatever the set's order is.
+						// A folder longer than the path can't hold it; the other folders are still
+						// checked.
 						if ( asset.Length < folder.Length )
-							break;
+							continue;
 
 						// A path under two overlapping search folders is added once per matching
 						// folder, so the result can hold duplicates.

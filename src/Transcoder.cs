@@ -132,7 +132,12 @@ namespace ValreVio
 
 		public void Transcode ( ImageFormat sourceFormat, ImageFormat targetFormat )
 		{
-			Debug.LogWarning("[ValreVio] Transcoding not yet implemented in v2.x");
+			m_transcodedCount = 0;
+			m_progressBar.Open("ValreVio - Transcoding", "Please wait...", 0f);
+			TextureCollector.IterateMaterials(OnTranscodeMaterial, new TranscodeInfo(sourceFormat, targetFormat));
+			m_progressBar.Close();
+			AssetDatabase.SaveAssets();
+			Debug.Log("[ValreVio] Transcoded " + m_transcodedCount + " textures.");
 		}
 
 		public void OnGUI ()

@@ -9,6 +9,7 @@ using ValreVio;
 namespace ValreVio
 {
 	[InitializeOnLoad]
+	[CustomEditor(typeof(VirtualTextureBase), true)]
 	public class VirtualTextureEditorBase : Editor
 	{
 		static VirtualTextureEditorBase()

@@ -1,0 +1,67 @@
+// Stand-in for the manager's runtime renderer, which is not rebuilt here: it keeps only the state
+// the editor reads (started, reset, the game view reference and the editor camera).
+using UnityEngine;
+
+namespace ValreVio
+{
+	public partial class ValreVioManagerBase
+	{
+		private bool m_started;
+		private bool m_isReset;
+		private bool m_gameViewAsEditorReference;
+		private EditorRuntime m_editorRuntime;
+		private EditorCameraRuntime m_editorCameraRuntime;
+
+		public bool Started { get { return m_started; } }
+		public bool IsReset { get { return m_isReset; } }
+		public EditorRuntime EditorRuntime { get { return m_editorRuntime; } }
+		public EditorCameraRuntime EditorCameraRuntime { get { return m_editorCameraRuntime; } }
+
+		public void InternalStart()
+		{
+			m_started = true;
+			m_isReset = false;
+			m_editorRuntime = new EditorRuntime();
+			m_editorCameraRuntime = new EditorCameraRuntime();
+		}
+
+		public void InternalStop()
+		{
+			m_started = false;
+			m_editorRuntime = null;
+			m_editorCameraRuntime = null;
+		}
+
+		public void Reset()
+		{
+			InternalStop();
+			m_isReset = true;
+		}
+
+		// The renderer would clear its global shader parameters here; the stand-in has none.
+		public void ResetGlobalShaderParams()
+		{
+		}
+
+		public void SignalGameViewAsEditorReference(bool gameView)
+		{
+			m_gameViewAsEditorReference = gameView;
+		}
+	}
+
+	public class EditorRuntime
+	{
+	}
+
+	public class EditorCameraRuntime
+	{
+		private Camera m_camera;
+		private EditorRuntime m_runtime;
+
+		public void UpdateEditorCameraProperties(Camera camera, EditorRuntime runtime)
+		{
+			m_camera = camera;
+			m_runtime = runtime;
+		}
+	}
+}
