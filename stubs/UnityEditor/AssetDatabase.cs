@@ -120,9 +120,13 @@ namespace UnityEditor
 			return guid;
 		}
 
+		// A GUID is made from the asset's path when first asked for (so a later run gives the same one), and kept when the file moves.
 		public static string GUIDToAssetPath(string guid)
 		{
 			string path;
+			if (guid != null && !s_pathByGuid.ContainsKey(guid))
+				foreach (string p in GetAllAssetPaths())
+					AssetPathToGUID(p);
 			if (guid != null && s_pathByGuid.TryGetValue(guid, out path) && Exists(path))
 				return path;
 			return "";
@@ -426,6 +430,11 @@ namespace UnityEditor
 		// Writes the files of the dirty asset objects, after every AssetModificationProcessor had its say.
 		public static void SaveAssets()
 		{
+			foreach (Material changed in s_objects.Values.OfType<Material>().Where(m => m.m_changed))
+			{
+				changed.m_changed = false;
+				s_dirty.Add(changed);
+			}
 			List<string> paths = s_dirty.Select(GetAssetPath).Where(p => p != "").Distinct().ToList();
 			s_dirty.Clear();
 			if (paths.Count == 0)

@@ -25,6 +25,7 @@ namespace UnityEditor
 			root["assembly"] = obj.GetType().Assembly.GetName().Name;
 			if (obj is Material mat)
 			{
+				mat.m_changed = false;
 				root["shader"] = mat.shader != null ? mat.shader.name : null;
 				JsonObject textures = new JsonObject();
 				foreach (KeyValuePair<string, Texture> t in mat.m_textures)
@@ -67,6 +68,7 @@ namespace UnityEditor
 				return;
 			if (obj is Material mat)
 			{
+				mat.m_changed = false;
 				if (root["textures"] is JsonObject textures)
 					foreach (KeyValuePair<string, JsonNode> t in textures)
 						mat.m_textures[t.Key] = (Texture)FromJson(t.Value, typeof(Texture));

@@ -93,12 +93,16 @@ namespace UnityEngine
 			m_vectors = new Dictionary<string, Vector4>(source.m_vectors);
 		}
 
-		public Shader shader { get; set; }
+		// Set by every change, as Unity marks a changed material asset dirty; SaveAssets reads it.
+		internal bool m_changed;
+
+		private Shader m_shader;
+		public Shader shader { get { return m_shader; } set { m_shader = value; m_changed = true; } }
 
 		public Vector2 mainTextureScale
 		{
 			get { Vector4 v; return m_vectors.TryGetValue("_MainTex_ST", out v) ? new Vector2(v.x, v.y) : Vector2.one; }
-			set { Vector4 v = GetVector("_MainTex_ST"); m_vectors["_MainTex_ST"] = new Vector4(value.x, value.y, v.z, v.w); }
+			set { Vector4 v = GetVector("_MainTex_ST"); m_vectors["_MainTex_ST"] = new Vector4(value.x, value.y, v.z, v.w); m_changed = true; }
 		}
 
 		public bool HasProperty(string propertyName)
@@ -112,7 +116,7 @@ namespace UnityEngine
 			return m_textures.TryGetValue(propertyName, out t) ? t : null;
 		}
 
-		public void SetTexture(string propertyName, Texture texture) { m_textures[propertyName] = texture; }
+		public void SetTexture(string propertyName, Texture texture) { m_textures[propertyName] = texture; m_changed = true; }
 
 		public Vector4 GetVector(string propertyName)
 		{
@@ -122,7 +126,7 @@ namespace UnityEngine
 			return propertyName == "_MainTex_ST" ? new Vector4(1, 1, 0, 0) : new Vector4(0, 0, 0, 0);
 		}
 
-		public void SetVector(string propertyName, Vector4 vector) { m_vectors[propertyName] = vector; }
+		public void SetVector(string propertyName, Vector4 vector) { m_vectors[propertyName] = vector; m_changed = true; }
 
 		public string GetTag(string tag, bool searchFallbacks, string defaultValue)
 		{
