@@ -1,0 +1,97 @@
+using System.Collections.Generic;
+using System.IO;
+using UnityEditor;
+using Xunit;
+
+namespace ValreVio.Tests
+{
+	/// <summary>
+	/// The rules of the editor's tools and settings: where page files are deployed, moving the cache folder, the
+	/// layer the Assign Layer tool gives, and which materials the search folders take.
+	/// </summary>
+	public class EditorRuleTests
+	{
+		[Theory]
+		[InlineData(BuildTarget.StandaloneWindows64, "/b/Game.exe", "/b/Game_Data/ValreVio/")]
+		[InlineData(BuildTarget.StandaloneOSXIntel64, "/b/Game.app", "/b/Game.app/Contents/Data/ValreVio/")]
+		[InlineData(BuildTarget.StandaloneLinux64, "/b/game.x86_64", "/b/game_Data/ValreVio/")]
+		[InlineData(BuildTarget.Android, "/b/game.apk", "/b/game_Data/ValreVio/")]
+		[InlineData(BuildTarget.WebGL, "/b/web/index.html", "")]
+		[InlineData(BuildTarget.StandaloneLinux64, "", "")]
+		public void DeploymentPathPerTargetFamily(BuildTarget target, string build, string expected)
+		{
+			string location;
+			Assert.Equal(expected != "", InternalEditor.ValidateDeployment(target, build, out location));
+			Assert.Equal(expected, location);
+		}
+
+		const string Move = "Assets/Cache";
+
+		static string PageFile(Project p) { return "Library/ValreVioPages/" + (string)Rules.Fields(p)["m_hashName"]; }
+
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void CacheMoveAsksBeforeOverwriting(bool overwrite)
+		{
+			using (Project p = new Project())
+			{
+				p.Run("menu", "Assets/Create/ValreVio/Virtual Texture");
+				string page = PageFile(p), target = Move + "/" + Path.GetFileName(page);
+				byte[] built = File.ReadAllBytes(p[page]);
+				Directory.CreateDirectory(p[Move]);
+				File.WriteAllText(p[target], "old");
+
+				string output = p.Run("menu", "Window/ValreVio/Settings", "answer", overwrite ? "yes" : "no", "folder", Move, "click", "...");
+				Assert.Contains("Dialog: ValreVio Message!: File already exists in destination. Do you wish to overwrite it?", output);
+				// Declined, the file stays where it was; the folder changes either way.
+				Assert.Contains("Log: [ValreVio] Cache folder is now located at /Assets/Cache/", output);
+				Assert.Equal(overwrite ? built : new byte[] { (byte)'o', (byte)'l', (byte)'d' }, File.ReadAllBytes(p[target]));
+				Assert.Equal(!overwrite, File.Exists(p[page]));
+			}
+		}
+
+		[Fact]
+		public void FailedCacheCopyIsReverted()
+		{
+			using (Project p = new Project())
+			{
+				Directory.CreateDirectory(p[Move]);
+				string output = p.Run("menu", "Assets/Create/ValreVio/Virtual Texture", "menu", "Window/ValreVio/Settings",
+					"folder", Move, "cancel", "click", "...");
+				string page = PageFile(p);
+				Assert.Contains("Warning: [ValreVio] Failed moving cache folder. Reverted back to \"/Library/ValreVioPages/\".", output);
+				Assert.EndsWith("TextField Cache Folder: /Library/ValreVioPages/", output.Substring(0, output.LastIndexOf("| Button ...")).TrimEnd());
+				Assert.False(File.Exists(p[Move + "/" + Path.GetFileName(page)]));
+				Assert.True(new FileInfo(p[page]).Length > 1 << 20);
+			}
+		}
+
+		[Theory]
+		[InlineData("Water")]
+		[InlineData("UI")]
+		public void AssignLayerGivesTheLayerChosen(string layer)
+		{
+			using (Project p = new Project("Assets/Textures/a.png", "Assets/Textures/b.png"))
+			{
+				string output = p.Run("materials", "Assets/Textures", "ValreVio/Standard", "Assets/Materials",
+					"mesh", "Wall", "Assets/Materials/a.mat", "terrain", "Ground", "Assets/Materials/b.mat",
+					"menu", "Window/ValreVio/Tools", "click", "Assign Layer Tool",
+					"set", "Use this tool to set a specific layer - e.g. Virtualized - on all objects that have been assigned ValreVio materials.", layer,
+					"click", "Assign Layer");
+				Assert.Contains("Log: [ValreVio] Assigned " + layer + " to 2 compatible objects.", output);
+			}
+		}
+
+		[Fact]
+		public void MaterialsOfEverySearchFolderAreTaken()
+		{
+			VirtualTextureBase asset = (VirtualTextureBase)UnityEngine.ScriptableObject.CreateInstance(typeof(VirtualTexture));
+			TextureCollector collector = new TextureCollector(null, asset);
+			string[] assets = { "Assets/Long Folder Name/Materials/a.mat", "Assets/M/b.mat", "Assets/M/b.png", "Assets/Mats/c.mat", "Assets/Other/d.mat" };
+
+			List<string> taken = collector.FilterMaterials(assets, new HashSet<string> { "Assets/Long Folder Name/Materials", "Assets/M/" });
+			Assert.Equal(new[] { "Assets/Long Folder Name/Materials/a.mat", "Assets/M/b.mat" }, taken);
+		}
+	}
+}
