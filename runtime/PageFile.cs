@@ -18,7 +18,7 @@ namespace ValreVio
 
 		private const string Magic = "VVPF";
 		private const int SignatureLength = 64;
-		private const int TableOffset = 72;
+		public const int TableOffset = 72;
 
 		[SerializeField] private string m_hashName;
 		[SerializeField] private int m_totalPageCount;

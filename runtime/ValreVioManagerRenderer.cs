@@ -1,5 +1,6 @@
 // Stand-in for the manager's runtime renderer, which is not rebuilt here: it keeps only the state
-// the editor reads (started, reset, the game view reference and the editor camera).
+// the editor reads (started, reset and the editor runtimes); what the renderer would take in
+// (shader parameters, the game view reference, the editor camera) is dropped.
 using UnityEngine;
 
 namespace ValreVio
@@ -8,7 +9,6 @@ namespace ValreVio
 	{
 		private bool m_started;
 		private bool m_isReset;
-		private bool m_gameViewAsEditorReference;
 		private EditorRuntime m_editorRuntime;
 		private EditorCameraRuntime m_editorCameraRuntime;
 
@@ -38,14 +38,12 @@ namespace ValreVio
 			m_isReset = true;
 		}
 
-		// The renderer would clear its global shader parameters here; the stand-in has none.
 		public void ResetGlobalShaderParams()
 		{
 		}
 
 		public void SignalGameViewAsEditorReference(bool gameView)
 		{
-			m_gameViewAsEditorReference = gameView;
 		}
 	}
 
@@ -55,13 +53,8 @@ namespace ValreVio
 
 	public class EditorCameraRuntime
 	{
-		private Camera m_camera;
-		private EditorRuntime m_runtime;
-
 		public void UpdateEditorCameraProperties(Camera camera, EditorRuntime runtime)
 		{
-			m_camera = camera;
-			m_runtime = runtime;
 		}
 	}
 }

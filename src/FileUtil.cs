@@ -10,7 +10,6 @@ namespace ValreVio
 	public static class FileUtil
 	{
 		private const int ChunkSize = 1 << 20;
-		private const int TableOffset = 72;
 		private const int RecordLength = 16;
 
 		private static uint[] m_crcTable = MakeCRCTable();
@@ -103,7 +102,7 @@ namespace ValreVio
 				using( BinaryWriter writer = new BinaryWriter( File.Create( target ) ) )
 				{
 					// Magic, signature and page count are kept as they are.
-					writer.Write( reader.ReadBytes( TableOffset - 4 ) );
+					writer.Write( reader.ReadBytes( PageFile.TableOffset - 4 ) );
 					uint count = reader.ReadUInt32();
 					writer.Write( count );
 
@@ -115,7 +114,7 @@ namespace ValreVio
 						writer.Write( ( table[ i ] == 0 ) ? 0u : ++next );
 					}
 
-					long headerLength = TableOffset + 4L * count;
+					long headerLength = PageFile.TableOffset + 4L * count;
 					for( int i = 0; i < count && !canceled; i++ )
 					{
 						if( table[ i ] != 0 )

@@ -18,11 +18,10 @@ namespace ValreVio
 		/// </summary>
 		public static void IterateMaterials( OnCollectMaterial onCollect, System.Object userData )
 		{
-			string[] guids = AssetDatabase.FindAssets( "t:Material" );
-			for ( int i = 0; i < guids.Length; i++ )
+			List<Material> materials = AssetsWatcher.FindAssetsOfType<Material>( ".mat" );
+			for ( int i = 0; i < materials.Count; i++ )
 			{
-				Material mat = AssetDatabase.LoadAssetAtPath( AssetDatabase.GUIDToAssetPath( guids[ i ] ), typeof( Material ) ) as Material;
-				if ( mat != null && !onCollect( mat, i, guids.Length, userData ) )
+				if ( !onCollect( materials[ i ], i, materials.Count, userData ) )
 					break;
 			}
 		}

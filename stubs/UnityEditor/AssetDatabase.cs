@@ -11,7 +11,7 @@ using Object = UnityEngine.Object;
 
 namespace UnityEditor
 {
-	public enum TextureImporterFormat { AutomaticCompressed = -1, Automatic16bit = -2, AutomaticTruecolor = -3, ARGB32 = 5 }
+	public enum TextureImporterFormat { AutomaticCompressed = -1 }
 
 	public class AssetPostprocessor { }
 
@@ -183,22 +183,9 @@ namespace UnityEditor
 			if (Directory.Exists(path))
 				obj = new DefaultAsset();
 			else if (IsImage(path))
-			{
-				Texture2D texture = new Texture2D();
-				byte[] header = new byte[24];
-				int read;
-				using (FileStream f = File.OpenRead(path))
-					read = f.Read(header, 0, 24);
-				// PNG: the IHDR chunk holds big-endian width and height at bytes 16 and 20.
-				if (ext == ".png" && read == 24 && header[1] == 'P' && header[2] == 'N' && header[3] == 'G')
-				{
-					texture.m_width = (header[16] << 24) | (header[17] << 16) | (header[18] << 8) | header[19];
-					texture.m_height = (header[20] << 24) | (header[21] << 16) | (header[22] << 8) | header[23];
-				}
-				obj = texture;
-			}
+				obj = new Texture2D();
 			else if (ext == ".txt" || ext == ".bytes" || ext == ".json" || ext == ".xml")
-				obj = new TextAsset(File.ReadAllText(path));
+				obj = new TextAsset();
 			else if (ext == ".shader")
 				return Shader.LoadFile(path);
 			else
@@ -293,21 +280,12 @@ namespace UnityEditor
 			return true;
 		}
 
-		public static string MoveAsset(string oldPath, string newPath)
-		{
-			string error = MoveFile(oldPath, newPath);
-			if (error == "")
-				Refresh();
-			return error;
-		}
-
 		// Moves a file or folder, keeping its GUID and loaded object; recorded as a move for the next listing.
-		internal static string MoveFile(string oldPath, string newPath)
+		// Nothing happens when there is nothing to move or the target is taken.
+		internal static void MoveFile(string oldPath, string newPath)
 		{
-			if (!Exists(oldPath))
-				return "Trying to move asset as a sub directory of a directory that does not exist " + oldPath;
-			if (Exists(newPath))
-				return "Trying to move asset to location it came from " + newPath;
+			if (!Exists(oldPath) || Exists(newPath))
+				return;
 			List<string> entries = new List<string> { oldPath };
 			if (Directory.Exists(oldPath))
 				entries.AddRange(Directory.EnumerateFileSystemEntries(oldPath, "*", SearchOption.AllDirectories).Select(e => e.Replace('\\', '/')).Where(e => !e.EndsWith(".meta")));
@@ -344,21 +322,6 @@ namespace UnityEditor
 					AssetImporter.s_importers[to] = importer;
 				}
 			}
-			return "";
-		}
-
-		public static bool DeleteAsset(string path)
-		{
-			if (!Exists(path))
-				return false;
-			if (Directory.Exists(path))
-				Directory.Delete(path, true);
-			else
-				File.Delete(path);
-			if (File.Exists(path + ".meta"))
-				File.Delete(path + ".meta");
-			Refresh();
-			return true;
 		}
 
 		// Reports what was imported, deleted or moved since the last listing to every AssetPostprocessor.
@@ -424,7 +387,9 @@ namespace UnityEditor
 		{
 			if (imported.Count + deleted.Count + moved.Count == 0)
 				return;
-			EditorReflection.CallOnSubclasses(typeof(AssetPostprocessor), "OnPostprocessAllAssets", imported.ToArray(), deleted.ToArray(), moved.ToArray(), movedFrom.ToArray());
+			object[] args = { imported.ToArray(), deleted.ToArray(), moved.ToArray(), movedFrom.ToArray() };
+			foreach (System.Reflection.MethodInfo m in EditorReflection.Messages(typeof(AssetPostprocessor), "OnPostprocessAllAssets"))
+				EditorReflection.Invoke(m, null, args);
 		}
 
 		// Writes the files of the dirty asset objects, after every AssetModificationProcessor had its say.
@@ -440,14 +405,8 @@ namespace UnityEditor
 			if (paths.Count == 0)
 				return;
 			string[] toSave = paths.ToArray();
-			foreach (Type t in EditorReflection.Types())
-			{
-				if (!t.IsSubclassOf(typeof(AssetModificationProcessor)))
-					continue;
-				System.Reflection.MethodInfo m = t.GetMethod("OnWillSaveAssets", EditorReflection.AnyStatic | System.Reflection.BindingFlags.DeclaredOnly);
-				if (m != null)
-					toSave = EditorReflection.Invoke(m, null, new object[] { toSave }) as string[] ?? toSave;
-			}
+			foreach (System.Reflection.MethodInfo m in EditorReflection.Messages(typeof(AssetModificationProcessor), "OnWillSaveAssets"))
+				toSave = EditorReflection.Invoke(m, null, new object[] { toSave }) as string[] ?? toSave;
 			foreach (string path in toSave)
 			{
 				Object obj;

@@ -122,8 +122,6 @@ namespace UnityEditor
 				double d = Convert.ToDouble(value);
 				return double.IsFinite(d) ? JsonValue.Create(d) : JsonValue.Create(d.ToString(CultureInfo.InvariantCulture));
 			}
-			if (type == typeof(char))
-				return (int)(char)value;
 			if (type.IsPrimitive)
 				return Convert.ToDecimal(value);
 			if (value is IList list)
@@ -169,8 +167,6 @@ namespace UnityEditor
 				double d = node.GetValueKind() == JsonValueKind.String ? double.Parse((string)node, CultureInfo.InvariantCulture) : node.GetValue<double>();
 				return type == typeof(float) ? (object)(float)d : d;
 			}
-			if (type == typeof(char))
-				return (char)node.GetValue<int>();
 			if (type.IsPrimitive)
 				return Convert.ChangeType(node.GetValue<decimal>(), type, CultureInfo.InvariantCulture);
 			if (node is JsonArray array)

@@ -13,17 +13,8 @@ namespace UnityEditor
 	public sealed class MenuItem : Attribute
 	{
 		public string menuItem;
-		public bool validate;
-		public int priority;
 
-		public MenuItem(string itemName) : this(itemName, false) { }
-		public MenuItem(string itemName, bool isValidateFunction) : this(itemName, isValidateFunction, 1000) { }
-		public MenuItem(string itemName, bool isValidateFunction, int priority)
-		{
-			menuItem = itemName;
-			validate = isValidateFunction;
-			this.priority = priority;
-		}
+		public MenuItem(string itemName) { menuItem = itemName; }
 	}
 
 	[AttributeUsage(AttributeTargets.Class)]
@@ -32,7 +23,6 @@ namespace UnityEditor
 		internal Type m_inspectedType;
 		internal bool m_editorForChildClasses;
 
-		public CustomEditor(Type inspectedType) : this(inspectedType, false) { }
 		public CustomEditor(Type inspectedType, bool editorForChildClasses)
 		{
 			m_inspectedType = inspectedType;
@@ -45,8 +35,7 @@ namespace UnityEditor
 	{
 		internal static List<Assembly> s_assemblies = new List<Assembly>();
 
-		internal const BindingFlags AnyStatic = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-		internal const BindingFlags AnyInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+		const BindingFlags AnyStatic = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
 		internal static IEnumerable<Type> Types()
 		{
@@ -68,19 +57,12 @@ namespace UnityEditor
 						yield return m;
 		}
 
-		// Calls a static message (e.g. OnPostprocessAllAssets) on every subclass of baseType.
-		internal static List<object> CallOnSubclasses(Type baseType, string message, params object[] args)
+		// The static message (e.g. OnPostprocessAllAssets) of every subclass of baseType that has one.
+		internal static IEnumerable<MethodInfo> Messages(Type baseType, string message)
 		{
-			List<object> results = new List<object>();
 			foreach (Type t in Types())
-			{
-				if (!t.IsSubclassOf(baseType))
-					continue;
-				MethodInfo m = t.GetMethod(message, AnyStatic | BindingFlags.DeclaredOnly);
-				if (m != null)
-					results.Add(Invoke(m, null, args));
-			}
-			return results;
+				if (t.IsSubclassOf(baseType) && t.GetMethod(message, AnyStatic | BindingFlags.DeclaredOnly) is MethodInfo m)
+					yield return m;
 		}
 
 		internal static object Invoke(MethodInfo m, object target, object[] args)
@@ -91,17 +73,6 @@ namespace UnityEditor
 				UnityEngine.Debug.LogException(e.InnerException);
 				return null;
 			}
-		}
-
-		internal static object Send(object target, string message)
-		{
-			for (Type t = target.GetType(); t != null; t = t.BaseType)
-			{
-				MethodInfo m = t.GetMethod(message, AnyInstance | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-				if (m != null)
-					return Invoke(m, target, null);
-			}
-			return null;
 		}
 
 		internal static Type FindType(string fullName, string assemblyName)
@@ -120,18 +91,8 @@ namespace UnityEditor
 namespace UnityEditor.Callbacks
 {
 	[AttributeUsage(AttributeTargets.Method)]
-	public sealed class PostProcessBuildAttribute : Attribute
-	{
-		public PostProcessBuildAttribute() { }
-		public PostProcessBuildAttribute(int callbackOrder) { this.callbackOrder = callbackOrder; }
-		public int callbackOrder { get; }
-	}
+	public sealed class PostProcessBuildAttribute : Attribute { }
 
 	[AttributeUsage(AttributeTargets.Method)]
-	public sealed class PostProcessSceneAttribute : Attribute
-	{
-		public PostProcessSceneAttribute() { }
-		public PostProcessSceneAttribute(int callbackOrder) { this.callbackOrder = callbackOrder; }
-		public int callbackOrder { get; }
-	}
+	public sealed class PostProcessSceneAttribute : Attribute { }
 }

@@ -52,43 +52,23 @@ namespace UnityEditor
 
 		public static EditorWindow focusedWindow { get { return s_focused; } }
 
-		public GUIContent titleContent { get; set; } = new GUIContent("");
-		public string title { get { return titleContent.text; } set { titleContent = new GUIContent(value); } }
+		public GUIContent titleContent { get; set; }
 
-		public static T GetWindow<T>(bool utility, string title) where T : EditorWindow { return GetWindow<T>(utility, title, true); }
-		public static T GetWindow<T>(bool utility, string title, bool focus) where T : EditorWindow
+		// The one window of that type, made on first use; it takes the title and the focus.
+		public static T GetWindow<T>(bool utility, string title) where T : EditorWindow
 		{
-			return (T)GetWindow(typeof(T), utility, title, focus);
-		}
-
-		public static EditorWindow GetWindow(Type t, bool utility, string title, bool focus)
-		{
-			EditorWindow window = s_windows.Find(w => w.GetType() == t);
-			if (window == null)
+			EditorWindow window = s_windows.Find(w => w.GetType() == typeof(T));
+			bool created = window == null;
+			if (created)
 			{
-				window = (EditorWindow)CreateSilently(t);
-				window.titleContent = new GUIContent(title ?? t.Name);
+				window = (EditorWindow)CreateSilently(typeof(T));
 				s_windows.Add(window);
-				s_focused = window;
-				SendMessage(window, "Awake");
-				SendMessage(window, "OnEnable");
 			}
-			else if (title != null)
-				window.titleContent = new GUIContent(title);
-			if (focus)
-				window.Focus();
-			return window;
-		}
-
-		public void Show() { }
-		public void Focus() { s_focused = this; }
-
-		public void Close()
-		{
-			s_windows.Remove(this);
-			if (s_focused == this)
-				s_focused = null;
-			DestroyImmediate(this);
+			window.titleContent = new GUIContent(title);
+			s_focused = window;
+			if (created)
+				SendMessage(window, "OnEnable");
+			return (T)window;
 		}
 	}
 
@@ -96,11 +76,6 @@ namespace UnityEditor
 	{
 		public static ArrayList sceneViews = new ArrayList();
 
-		Camera m_camera;
-
-		public Camera camera { get { return m_camera ?? (m_camera = new Camera()); } }
-
-		void OnEnable() { sceneViews.Add(this); }
-		void OnDisable() { sceneViews.Remove(this); }
+		public Camera camera { get; } = new Camera();
 	}
 }

@@ -63,11 +63,6 @@ namespace UnityEditor
 
 		public static void LabelField(string label, string label2, params GUILayoutOption[] options) { GUIRecorder.Text("Label", label, label2); }
 
-		public static int Popup(int selectedIndex, string[] displayedOptions, params GUILayoutOption[] options)
-		{
-			return GUIRecorder.Popup("Popup", selectedIndex, "", displayedOptions);
-		}
-
 		// The host sets an IntPopup by display text or by one of its values.
 		public static int IntPopup(string label, int selectedValue, string[] displayedOptions, int[] optionValues, params GUILayoutOption[] options)
 		{

@@ -35,33 +35,14 @@ namespace UnityEditor
 
 	public static class EditorUtility
 	{
-		internal static bool s_progressShown, s_cancelRequested;
-		internal static string s_progressTitle = "", s_progressInfo = "";
-		internal static float s_progress;
+		internal static bool s_cancelRequested;
 		internal static Queue<bool> s_dialogAnswers = new Queue<bool>();
 		internal static Queue<string> s_folders = new Queue<string>();
 
-		public static void DisplayProgressBar(string title, string info, float progress)
-		{
-			s_progressShown = true;
-			s_progressTitle = title;
-			s_progressInfo = info;
-			s_progress = progress;
-		}
-
-		public static bool DisplayCancelableProgressBar(string title, string info, float progress)
-		{
-			DisplayProgressBar(title, info, progress);
-			return s_cancelRequested;
-		}
-
-		public static void ClearProgressBar()
-		{
-			s_progressShown = false;
-			s_cancelRequested = false;
-		}
-
-		public static bool DisplayDialog(string title, string message, string ok) { return DisplayDialog(title, message, ok, ""); }
+		// The host shows no progress bar; it can only ask for the next one to be canceled.
+		public static void DisplayProgressBar(string title, string info, float progress) { }
+		public static bool DisplayCancelableProgressBar(string title, string info, float progress) { return s_cancelRequested; }
+		public static void ClearProgressBar() { s_cancelRequested = false; }
 
 		public static bool DisplayDialog(string title, string message, string ok, string cancel)
 		{
@@ -94,31 +75,21 @@ namespace UnityEditor
 
 		internal static bool s_isPlayingOrWillChangePlaymode;
 
-		public static bool isPlaying { get { return Application.isPlaying; } }
 		public static bool isPlayingOrWillChangePlaymode { get { return s_isPlayingOrWillChangePlaymode; } }
 		public static bool isCompiling { get { return false; } }
 
-		// Runs the [MenuItem] method of that path, unless its validate method says no.
+		// Runs the [MenuItem] method of that path.
 		public static bool ExecuteMenuItem(string menuItemPath)
 		{
-			MethodInfo item = null, validate = null;
-			foreach (MethodInfo m in EditorReflection.MethodsWith<MenuItem>())
-				foreach (MenuItem attr in m.GetCustomAttributes(typeof(MenuItem), false))
-					if (attr.menuItem == menuItemPath)
-					{
-						if (attr.validate)
-							validate = m;
-						else
-							item = m;
-					}
-			if (item == null || (validate != null && !(bool)EditorReflection.Invoke(validate, null, new object[0])))
+			MethodInfo item = EditorReflection.MethodsWith<MenuItem>().FirstOrDefault(m => m.GetCustomAttributes<MenuItem>().Any(a => a.menuItem == menuItemPath));
+			if (item == null)
 				return false;
 			EditorReflection.Invoke(item, null, new object[0]);
 			return true;
 		}
 	}
 
-	public enum SelectionMode { Unfiltered = 0, TopLevel = 1, Deep = 2, ExcludePrefab = 4, Editable = 8, Assets = 16, DeepAssets = 32 }
+	public enum SelectionMode { Assets = 16 }
 
 	public static class Selection
 	{
@@ -136,7 +107,7 @@ namespace UnityEditor
 		}
 	}
 
-	public enum DragAndDropVisualMode { None = 0, Copy = 1, Link = 2, Move = 16, Generic = 4, Rejected = 32 }
+	public enum DragAndDropVisualMode { None = 0, Copy = 1, Rejected = 32 }
 
 	public static class DragAndDrop
 	{
@@ -147,7 +118,7 @@ namespace UnityEditor
 
 	public enum BuildTarget
 	{
-		StandaloneOSXUniversal = 2, StandaloneOSXIntel = 4, StandaloneWindows = 5, iOS = 9, Android = 13,
+		StandaloneOSXUniversal = 2, StandaloneOSXIntel = 4, StandaloneWindows = 5, Android = 13,
 		StandaloneLinux = 17, StandaloneWindows64 = 19, WebGL = 20, StandaloneLinux64 = 24, StandaloneLinuxUniversal = 25, StandaloneOSXIntel64 = 27
 	}
 
@@ -166,18 +137,13 @@ namespace UnityEditor
 			foreach (string scene in levels)
 			{
 				SceneManager.s_sceneName = Path.GetFileNameWithoutExtension(scene);
-				foreach (MethodInfo m in Ordered<PostProcessSceneAttribute>(a => a.callbackOrder))
+				foreach (MethodInfo m in EditorReflection.MethodsWith<PostProcessSceneAttribute>())
 					EditorReflection.Invoke(m, null, new object[0]);
 			}
 			SceneManager.s_sceneName = openScene;
-			foreach (MethodInfo m in Ordered<PostProcessBuildAttribute>(a => a.callbackOrder))
+			foreach (MethodInfo m in EditorReflection.MethodsWith<PostProcessBuildAttribute>())
 				EditorReflection.Invoke(m, null, new object[] { target, locationPathName });
 			return "";
-		}
-
-		static IEnumerable<MethodInfo> Ordered<T>(Func<T, int> order) where T : Attribute
-		{
-			return EditorReflection.MethodsWith<T>().OrderBy(m => order(m.GetCustomAttribute<T>())).ToList();
 		}
 	}
 }

@@ -18,11 +18,6 @@ namespace UnityEditor
 
 		public static string SceneName { get { return SceneManager.s_sceneName; } set { SceneManager.s_sceneName = value; } }
 
-		public static bool ProgressBarShown { get { return EditorUtility.s_progressShown; } }
-		public static string ProgressBarTitle { get { return EditorUtility.s_progressTitle; } }
-		public static string ProgressBarInfo { get { return EditorUtility.s_progressInfo; } }
-		public static float ProgressBarProgress { get { return EditorUtility.s_progress; } }
-
 		// Makes folder the current project (creating Assets/ if missing) and forgets the state of any project opened before,
 		// including the editor callbacks of its scripts (a new editor session).
 		public static void OpenProject(string folder)
@@ -36,8 +31,6 @@ namespace UnityEditor
 			Selection.objects = new Object[0];
 			EditorWindow.s_windows.Clear();
 			EditorWindow.s_focused = null;
-			SceneView.sceneViews.Clear();
-			EditorUtility.s_progressShown = false;
 			EditorUtility.s_cancelRequested = false;
 			EditorUtility.s_dialogAnswers.Clear();
 			EditorUtility.s_folders.Clear();
@@ -148,7 +141,7 @@ namespace UnityEditor
 				if (view is Editor editor)
 					editor.OnInspectorGUI();
 				else
-					EditorReflection.Send(view, "OnGUI");
+					Object.SendMessage(view, "OnGUI");
 			}
 			catch (Exception e)
 			{
@@ -169,12 +162,6 @@ namespace UnityEditor
 			else
 				File.Delete(assetPath);
 			File.Delete(assetPath + ".meta");
-		}
-
-		public static void WriteFile(string assetPath, string text)
-		{
-			Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(assetPath)));
-			File.WriteAllText(assetPath, text);
 		}
 
 		public static void WriteFile(string assetPath, byte[] bytes)

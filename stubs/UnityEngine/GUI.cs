@@ -7,9 +7,9 @@ using System.Text;
 
 namespace UnityEngine
 {
-	public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-	public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-	public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, DragUpdated = 9, DragPerform = 10, Ignore = 11, Used = 12, DragExited = 15 }
+	public enum TextAnchor { MiddleLeft = 3, MiddleCenter = 4 }
+	public enum FontStyle { Bold = 1 }
+	public enum EventType { Repaint = 7, DragPerform = 10 }
 
 	public class RectOffset
 	{
@@ -47,7 +47,7 @@ namespace UnityEngine
 	{
 		public GUIContent(string text) { this.text = text; }
 
-		public string text { get; set; } = "";
+		public string text { get; }
 	}
 
 	public sealed class GUILayoutOption
@@ -137,11 +137,11 @@ namespace UnityEngine
 		}
 
 		// Lays out a control, finds the host's input aimed at it and writes its line. Returns the input or null.
-		internal static Input Control(string kind, string text, GUIStyle style, bool interactive)
+		internal static Input Control(string text, GUIStyle style, bool interactive)
 		{
 			Layout();
+			string label = Label(text);
 			text = (text ?? "").Trim();
-			string label = text.Length > 0 ? text : s_previousText;
 			s_previousText = text;
 			if (!interactive)
 				return null;
@@ -175,7 +175,7 @@ namespace UnityEngine
 		{
 			// A button without text (an icon button) shows its style's name.
 			string label = (text ?? "").Trim().Length == 0 && style != null && style.name.Length > 0 ? style.name : Label(text);
-			bool clicked = Control("Button", text, style, true) != null;
+			bool clicked = Control(text, style, true) != null;
 			if (clicked)
 				GUI.changed = true;
 			Write("Button", label, null);
@@ -185,7 +185,7 @@ namespace UnityEngine
 		internal static bool Toggle(string kind, bool value, string text, GUIStyle style)
 		{
 			string label = Label(text);
-			Input input = Control(kind, text, style, true);
+			Input input = Control(text, style, true);
 			if (input != null)
 			{
 				value = input.click ? !value : Convert.ToBoolean(input.value, CultureInfo.InvariantCulture);
@@ -199,7 +199,7 @@ namespace UnityEngine
 		internal static T Value<T>(string kind, T value, string text, Func<object, T> set, Func<T, string> show)
 		{
 			string label = Label(text);
-			Input input = Control(kind, text, null, true);
+			Input input = Control(text, null, true);
 			if (input != null && !input.click)
 			{
 				value = set(input.value);
@@ -225,16 +225,16 @@ namespace UnityEngine
 		}
 
 		// A popup over display texts; returns the index chosen. The host gives a display text, or a value that index turns into an index.
-		internal static int Popup(string kind, int selected, string text, string[] options, Func<object, int> index = null)
+		internal static int Popup(string kind, int selected, string text, string[] options, Func<object, int> index)
 		{
 			return Value(kind, selected, text,
-				v => v is string s ? (Array.IndexOf(options, s) >= 0 ? Array.IndexOf(options, s) : selected) : index != null ? index(v) : Convert.ToInt32(v, CultureInfo.InvariantCulture),
+				v => v is string s ? (Array.IndexOf(options, s) >= 0 ? Array.IndexOf(options, s) : selected) : index(v),
 				i => i >= 0 && i < options.Length ? options[i] : "");
 		}
 
 		internal static void Text(string kind, string text, string value)
 		{
-			Control(kind, text, null, false);
+			Control(text, null, false);
 			Write(kind, (text ?? "").Trim(), value);
 		}
 

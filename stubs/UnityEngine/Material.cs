@@ -1,14 +1,13 @@
 // Stand-in for Unity's UnityEngine materials, shaders and textures (Unity is not on these machines); plain, only the members the project calls.
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
-	public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+	public enum TextureFormat { ARGB32 = 5 }
 	public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
-	public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+	public enum FilterMode { Point = 0 }
 
 	public sealed class Shader : Object
 	{
@@ -135,54 +134,24 @@ namespace UnityEngine
 		}
 	}
 
+	// Nothing reads a texture's pixels or sampling state back, so none are kept.
 	public class Texture : Object
 	{
-		internal int m_width, m_height;
-
-		public int width { get { return m_width; } }
-		public int height { get { return m_height; } }
-		public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+		public FilterMode filterMode { get; set; }
 		public TextureWrapMode wrapMode { get; set; }
 	}
 
 	public sealed class Texture2D : Texture
 	{
-		Color[] m_pixels;
-
 		internal Texture2D() { }
+		public Texture2D(int width, int height, TextureFormat format, bool mipmap, bool linear) { }
 
-		public Texture2D(int width, int height, TextureFormat format, bool mipmap, bool linear)
-		{
-			m_width = width;
-			m_height = height;
-			m_pixels = new Color[width * height];
-		}
-
-		public void SetPixel(int x, int y, Color color)
-		{
-			if (x >= 0 && y >= 0 && x < m_width && y < m_height)
-				m_pixels[y * m_width + x] = color;
-		}
-
-		public Color GetPixel(int x, int y)
-		{
-			if (m_pixels == null || m_width == 0 || m_height == 0)
-				return new Color(0, 0, 0, 0);
-			x = Math.Clamp(x, 0, m_width - 1);
-			y = Math.Clamp(y, 0, m_height - 1);
-			return m_pixels[y * m_width + x];
-		}
-
-		public void Apply() { }
+		public void SetPixel(int x, int y, Color color) { }
 		public void Apply(bool updateMipmaps) { }
 	}
 
 	public class TextAsset : Object
 	{
-		internal string m_text = "";
-
-		internal TextAsset(string text) { m_text = text; }
-
-		public string text { get { return m_text; } }
+		internal TextAsset() { }
 	}
 }

@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-	public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+	public enum HideFlags { DontSave = 52 }
 
 	public class Object
 	{
@@ -27,8 +27,6 @@ namespace UnityEngine
 			m_instanceID = s_nextId++;
 			s_live.Add(this);
 		}
-
-		public int GetInstanceID() { return m_instanceID; }
 
 		// Calls a Unity message (Awake, OnEnable...) of any visibility, as Unity does.
 		internal static void SendMessage(object target, string message)
@@ -49,27 +47,8 @@ namespace UnityEngine
 		{
 			if (obj == null)
 				return;
-			if (obj is GameObject go)
-			{
-				foreach (Component c in go.m_components.ToArray())
-					DestroyImmediate(c);
-				foreach (Transform child in go.transform.m_children.ToArray())
-					DestroyImmediate(child.gameObject);
-				go.transform.SetParent(null);
-			}
-			else if (obj is Component comp)
-			{
-				if (comp is Behaviour b && b.enabled && comp.gameObject != null)
-					SendMessage(comp, "OnDisable");
-				SendMessage(comp, "OnDestroy");
-				if (comp.gameObject != null)
-					comp.gameObject.m_components.Remove(comp);
-			}
-			else if (obj is ScriptableObject)
-			{
+			if (obj is ScriptableObject)
 				SendMessage(obj, "OnDisable");
-				SendMessage(obj, "OnDestroy");
-			}
 			obj.m_destroyed = true;
 			s_live.Remove(obj);
 		}
@@ -127,11 +106,6 @@ namespace UnityEngine
 			return so;
 		}
 
-		public static T CreateInstance<T>() where T : ScriptableObject
-		{
-			return (T)CreateInstance(typeof(T));
-		}
-
 		internal static ScriptableObject CreateSilently(Type type)
 		{
 			return (ScriptableObject)Activator.CreateInstance(type, true);
@@ -143,7 +117,6 @@ namespace UnityEngine
 		internal GameObject m_gameObject;
 
 		public GameObject gameObject { get { return m_gameObject; } }
-		public Transform transform { get { return m_gameObject != null ? m_gameObject.transform : this as Transform; } }
 	}
 
 	public class Behaviour : Component
@@ -169,26 +142,16 @@ namespace UnityEngine
 
 	public class Transform : Component
 	{
-		internal List<Transform> m_children = new List<Transform>();
-		Transform m_parent;
+		List<Transform> m_children = new List<Transform>();
 
 		public int childCount { get { return m_children.Count; } }
 
 		public Transform GetChild(int index) { return m_children[index]; }
-
-		public void SetParent(Transform parent)
-		{
-			if (m_parent != null)
-				m_parent.m_children.Remove(this);
-			m_parent = parent;
-			if (parent != null)
-				parent.m_children.Add(this);
-		}
 	}
 
 	public sealed class GameObject : Object
 	{
-		internal List<Component> m_components = new List<Component>();
+		List<Component> m_components = new List<Component>();
 		Transform m_transform;
 
 		public GameObject(string name)
@@ -217,14 +180,6 @@ namespace UnityEngine
 		}
 
 		public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
-
-		public Component GetComponent(Type type)
-		{
-			foreach (Component c in m_components)
-				if (type.IsInstanceOfType(c))
-					return c;
-			return null;
-		}
 
 		public T GetComponent<T>()
 		{

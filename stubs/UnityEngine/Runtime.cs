@@ -39,21 +39,14 @@ namespace UnityEngine
 
 	public static class PlayerPrefs
 	{
-		internal static Dictionary<string, object> s_values = new Dictionary<string, object>();
+		internal static Dictionary<string, string> s_values = new Dictionary<string, string>();
 
-		static T Get<T>(string key, T defaultValue)
+		public static string GetString(string key, string defaultValue)
 		{
-			object v;
-			return s_values.TryGetValue(key, out v) && v is T t ? t : defaultValue;
+			string v;
+			return s_values.TryGetValue(key, out v) ? v : defaultValue;
 		}
-
-		public static bool HasKey(string key) { return s_values.ContainsKey(key); }
-		public static string GetString(string key) { return Get(key, ""); }
-		public static string GetString(string key, string defaultValue) { return Get(key, defaultValue); }
 		public static void SetString(string key, string value) { s_values[key] = value; }
-		public static int GetInt(string key) { return Get(key, 0); }
-		public static int GetInt(string key, int defaultValue) { return Get(key, defaultValue); }
-		public static void SetInt(string key, int value) { s_values[key] = value; }
 	}
 
 	public static class Resources
