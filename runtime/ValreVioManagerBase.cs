@@ -7,6 +7,7 @@ namespace ValreVio
 	/// The scene's ValreVio manager: the virtual textures it serves and the editor's placeholders.
 	/// Instance is set when the component is enabled and kept while it is disabled.
 	/// </summary>
+	[ExecuteInEditMode]
 	public partial class ValreVioManagerBase : MonoBehaviour
 	{
 		private static ValreVioManagerBase m_instance;

@@ -69,11 +69,12 @@ namespace ValreVio
 		public int AssetIndex { get { return m_assetIndex; } set { m_assetIndex = value; } }
 		public bool Dirty { get { return m_dirty; } }
 
-		public HardwareLevel HardwareLevel { get { return m_hardwareLevel; } set { m_hardwareLevel = value; } }
-		public VirtualSize VirtualSize { get { return m_virtualSize; } set { m_virtualSize = value; } }
-		public MipFilter MipFilter { get { return m_mipFilter; } set { m_mipFilter = value; } }
-		public int UVCoordSet { get { return m_uvCoordSet; } set { m_uvCoordSet = value; } }
-		public LayoutPreset LayoutPreset { get { return m_layoutPreset; } set { m_layoutPreset = value; } }
+		// Each setter also sets the inspector's m_edit copy, so what is applied is what the inspector shows.
+		public HardwareLevel HardwareLevel { get { return m_hardwareLevel; } set { m_hardwareLevel = m_editHardwareLevel = value; } }
+		public VirtualSize VirtualSize { get { return m_virtualSize; } set { m_virtualSize = m_editVirtualSize = value; } }
+		public MipFilter MipFilter { get { return m_mipFilter; } set { m_mipFilter = m_editMipFilter = value; } }
+		public int UVCoordSet { get { return m_uvCoordSet; } set { m_uvCoordSet = m_editUVCoordSet = value; } }
+		public LayoutPreset LayoutPreset { get { return m_layoutPreset; } set { m_layoutPreset = m_editLayoutPreset = value; } }
 
 		// Takes the given object, so after a Rebuild the applied and edited settings are one.
 		public LayoutSettings LayoutSettings { get { return m_layoutSettings; } set { m_layoutSettings = value; } }

@@ -1,8 +1,8 @@
 /*
  * Keeps a table of texture entries for image assets, keyed by path and built on demand, backed by
  * an AssetMonitorCache that holds each file's GUID, checksum and write time. Start must run first:
- * it prepares the cache, creates the tables and subscribes to a watcher whose create, delete and
- * modify events update the cache and queue stale entries. GetEntry builds an entry from cached
+ * it prepares the cache, creates the tables and subscribes to a watcher whose create, delete,
+ * modify and move events update the cache and queue stale entries. GetEntry builds an entry from cached
  * data, or from the file itself, and counts each lookup. Cleanup then drops entries not looked up
  * since the previous Cleanup, together with those queued by events. Building an entry also derives
  * its tile grid layout and channel sources from its path and neighbouring assets.

@@ -3,7 +3,7 @@
  * file in the editor cache directory. Start loads the file and reconciles it with the project: it
  * adds new images, rehashes those whose write time changed and drops paths that no longer exist.
  * It then saves the table again, and Stop saves it once more. AssetMonitor keeps the table current
- * between those points through Add, Remove, Change and Fetch. A missing file, or one with another
+ * between those points through Add, Remove, Change, Move and Fetch. A missing file, or one with another
  * signature, is ignored, so every image is hashed behind a progress bar.
  */
 using System.Collections.Generic;

@@ -96,6 +96,8 @@ namespace ValreVio
 
 			// Make sure we finish any background work from before
 			Builder.UpdateSettings();
+			// The page cache folder the settings name exists from the start, so it can always be listed.
+			Directory.CreateDirectory( PageFile.FullEditorTempPath );
 
 			m_monitor = new AssetMonitor();
 			m_monitor.Start();
@@ -1128,9 +1130,10 @@ namespace ValreVio
 				}
 			}
 
-			// The registry is emptied after every build so the next build collects its assets from
-			// scratch.
+			// The registry and the processed scenes are emptied after every build so the next build
+			// collects its scenes and assets from scratch.
 			s_projectAssets.Clear();
+			s_processedScenes.Clear();
 		}
 
 		[UnityEditor.Callbacks.PostProcessScene]

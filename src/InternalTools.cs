@@ -181,7 +181,7 @@ namespace ValreVio
 			GUILayout.Space(m_baseMargin);
 			// The popup gives the layer number of the chosen name, whatever unnamed layers come
 			// before it.
-			m_layer = (LayerMask)EditorGUILayout.IntPopup("", (int)m_layer, layerDef, layerNumbers, GUILayout.Width(100));
+			m_layer = (LayerMask)EditorGUILayout.IntPopup((int)m_layer, layerDef, layerNumbers, GUILayout.Width(100));
 			GUILayout.Space(m_baseMargin);
 			GUILayout.EndVertical();
 

@@ -232,28 +232,18 @@ namespace UnityEditor
 
 		public static string[] FindAssets(string filter)
 		{
-			string[] terms = filter.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			// The code only asks "t:TypeName": the assets whose type, or a base type, has that name.
+			string typeName = filter.Substring(2);
 			List<string> guids = new List<string>();
 			foreach (string path in GetAllAssetPaths())
 			{
-				bool match = true;
-				Object obj = null;
-				foreach (string term in terms)
-				{
-					if (term.StartsWith("t:"))
+				Object obj = LoadMainAssetAtPath(path);
+				for (Type t = obj != null ? obj.GetType() : null; t != null; t = t.BaseType)
+					if (string.Equals(t.Name, typeName, StringComparison.OrdinalIgnoreCase))
 					{
-						string typeName = term.Substring(2);
-						obj = obj ?? LoadMainAssetAtPath(path);
-						bool typeMatch = false;
-						for (Type t = obj != null ? obj.GetType() : null; t != null && !typeMatch; t = t.BaseType)
-							typeMatch = string.Equals(t.Name, typeName, StringComparison.OrdinalIgnoreCase);
-						match &= typeMatch;
+						guids.Add(AssetPathToGUID(path));
+						break;
 					}
-					else
-						match &= Path.GetFileNameWithoutExtension(path).IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0;
-				}
-				if (match)
-					guids.Add(AssetPathToGUID(path));
 			}
 			return guids.ToArray();
 		}

@@ -71,6 +71,11 @@ namespace UnityEditor
 			return chosen >= 0 && chosen < optionValues.Length ? optionValues[chosen] : selectedValue;
 		}
 
+		public static int IntPopup(int selectedValue, string[] displayedOptions, int[] optionValues, params GUILayoutOption[] options)
+		{
+			return IntPopup("", selectedValue, displayedOptions, optionValues, options);
+		}
+
 		// The host sets an EnumPopup by member name or by value.
 		public static Enum EnumPopup(string label, Enum selected, params GUILayoutOption[] options)
 		{

@@ -82,8 +82,6 @@ namespace UnityEngine
 
 		public static bool operator !=(Object a, Object b) { return !(a == b); }
 
-		public static implicit operator bool(Object o) { return !IsNull(o); }
-
 		public override bool Equals(object other)
 		{
 			if (other == null)
@@ -173,6 +171,9 @@ namespace UnityEngine
 			c.m_gameObject = this;
 			c.name = name;
 			m_components.Add(c);
+			// Outside play mode, only a class that carries [ExecuteInEditMode] gets its messages.
+			if (!Application.isPlaying && !type.IsDefined(typeof(ExecuteInEditMode), false))
+				return c;
 			SendMessage(c, "Awake");
 			if (!(c is Behaviour b) || b.enabled)
 				SendMessage(c, "OnEnable");
