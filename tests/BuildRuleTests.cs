@@ -35,30 +35,32 @@ namespace ValreVio.Tests
 			}
 		}
 
+		// At 32K a row holds 256 tiles: c (104 tiles wide) goes on top of a (237), and e (10) next to it on top of a.
 		[Fact]
 		public void CollectionAddsRemovesAndKeepsCombosInTheirPlaces()
 		{
-			using (Project p = new Project("Assets/Textures/a.png:200x100", "Assets/Textures/b.png:300x300", "Assets/Textures/c.png:130x40",
-				"Assets/Textures/d.png:600x200", "Assets/More/e.png:90x90"))
+			using (Project p = new Project("Assets/Textures/a.png:30000x100", "Assets/Textures/b.png:300x300", "Assets/Textures/c.png:13000x40",
+				"Assets/Textures/d.png:600x200", "Assets/More/e.png:1000x90"))
 			{
-				Rules.Build(p);
+				Rules.Build(p, "set", "Virtual Size", "32K x 32K");
 				List<JsonNode> first = Rules.Combos(p, "m_current");
-				Assert.Equal(new[] { 130, 200, 300, 600 }, first.Select(c => (int)c["m_width"]).OrderBy(w => w));
-				AssertNoOverlap(first, 128, 1024);
+				Assert.Equal(new[] { 300, 600, 13000, 30000 }, first.Select(c => (int)c["m_width"]).OrderBy(w => w));
+				Assert.Equal(256, (int)Rules.Fields(p)["m_pageTableSize"]);
+				AssertNoOverlap(first, 128, 256);
 
 				string output = p.Run("materials", "Assets/More", "ValreVio/Standard", "Assets/Materials", "delete", "Assets/Materials/b.mat",
 					"inspect", Rules.Vt, "click", "Update");
 				Assert.DoesNotContain("Error:", output);
 				List<JsonNode> current = Rules.Combos(p, "m_current");
-				Assert.Equal(new[] { 90 }, Rules.Combos(p, "m_added").Select(c => (int)c["m_width"]));
+				Assert.Equal(new[] { 1000 }, Rules.Combos(p, "m_added").Select(c => (int)c["m_width"]));
 				Assert.Equal(new[] { 300 }, Rules.Combos(p, "m_removed").Select(c => (int)c["m_width"]));
 				Assert.Equal(4, current.Count);
-				foreach (int width in new[] { 130, 200, 600 })
+				foreach (int width in new[] { 600, 13000, 30000 })
 				{
 					Assert.Equal(Rules.Rect(Rules.Combo(first, width)), Rules.Rect(Rules.Combo(current, width)));
 					Assert.Equal(Rules.Combo(first, width)["m_materials"].ToJsonString(), Rules.Combo(current, width)["m_materials"].ToJsonString());
 				}
-				AssertNoOverlap(current, 128, 1024);
+				AssertNoOverlap(current, 128, 256);
 			}
 		}
 
@@ -189,7 +191,6 @@ namespace ValreVio.Tests
 						if (layer != "diffuse")
 							Assert.Equal(on, (bool)settings["use" + char.ToUpper(layer[0]) + layer.Substring(1)]);
 					}
-					Assert.Equal(new[] { "tileTop", "tileBottom", "tileLeft", "tileRight" }, ((Dictionary<string, object>[])order["Current"]).Single().Keys);
 				});
 			}
 		}

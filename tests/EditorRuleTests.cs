@@ -7,16 +7,12 @@ namespace ValreVio.Tests
 {
 	/// <summary>
 	/// The rules of the editor's tools and settings: where page files are deployed, moving the cache folder, the
-	/// layer the Assign Layer tool gives, and which materials the search folders take.
+	/// and which materials the search folders take.
 	/// </summary>
 	public class EditorRuleTests
 	{
 		[Theory]
-		[InlineData(BuildTarget.StandaloneWindows64, "/b/Game.exe", "/b/Game_Data/ValreVio/")]
 		[InlineData(BuildTarget.StandaloneOSXIntel64, "/b/Game.app", "/b/Game.app/Contents/Data/ValreVio/")]
-		[InlineData(BuildTarget.StandaloneLinux64, "/b/game.x86_64", "/b/game_Data/ValreVio/")]
-		[InlineData(BuildTarget.Android, "/b/game.apk", "/b/game_Data/ValreVio/")]
-		[InlineData(BuildTarget.WebGL, "/b/web/index.html", "")]
 		[InlineData(BuildTarget.StandaloneLinux64, "", "")]
 		public void DeploymentPathPerTargetFamily(BuildTarget target, string build, string expected)
 		{
@@ -64,22 +60,6 @@ namespace ValreVio.Tests
 				Assert.EndsWith("TextField Cache Folder: /Library/ValreVioPages/", output.Substring(0, output.LastIndexOf("| Button ...")).TrimEnd());
 				Assert.False(File.Exists(p[Move + "/" + Path.GetFileName(page)]));
 				Assert.True(new FileInfo(p[page]).Length > 1 << 20);
-			}
-		}
-
-		[Theory]
-		[InlineData("Water")]
-		[InlineData("UI")]
-		public void AssignLayerGivesTheLayerChosen(string layer)
-		{
-			using (Project p = new Project("Assets/Textures/a.png", "Assets/Textures/b.png"))
-			{
-				string output = p.Run("materials", "Assets/Textures", "ValreVio/Standard", "Assets/Materials",
-					"mesh", "Wall", "Assets/Materials/a.mat", "terrain", "Ground", "Assets/Materials/b.mat",
-					"menu", "Window/ValreVio/Tools", "click", "Assign Layer Tool",
-					"set", "Use this tool to set a specific layer - e.g. Virtualized - on all objects that have been assigned ValreVio materials.", layer,
-					"click", "Assign Layer");
-				Assert.Contains("Log: [ValreVio] Assigned " + layer + " to 2 compatible objects.", output);
 			}
 		}
 

@@ -1,8 +1,12 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using UnityEditor;
+using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace ValreVio.Tests
 {
@@ -47,6 +51,37 @@ namespace ValreVio.Tests
 		static string PageFile(Project p, string asset) { return p["Library/ValreVioPages/" + Field(p, asset, "m_hashName")]; }
 
 		static long Size(string file) { return new FileInfo(file).Length; }
+
+		// A source's import settings as the last session left them (the importer keeps them in memory until the next session).
+		static (bool, int) Import(Project p, string image)
+		{
+			string cwd = Directory.GetCurrentDirectory();
+			Directory.SetCurrentDirectory(p.Folder);
+			try
+			{
+				TextureImporter importer = (TextureImporter)AssetImporter.GetAtPath(image);
+				return (importer.mipmapEnabled, importer.maxTextureSize);
+			}
+			finally
+			{
+				Directory.SetCurrentDirectory(cwd);
+			}
+		}
+
+		// The page file's table entries and the 16-byte record each leads to (null for no page); with the record count.
+		static byte[][] Pages(string file, out long records)
+		{
+			byte[] bytes = File.ReadAllBytes(file);
+			int count = (int)BitConverter.ToUInt32(bytes, 68), header = 72 + 4 * count;
+			records = (bytes.Length - header) / 16;
+			byte[][] pages = new byte[count][];
+			for (int i = 0; i < count; i++)
+			{
+				long entry = BitConverter.ToUInt32(bytes, 72 + 4 * i);
+				pages[i] = entry == 0 ? null : bytes.Skip(header + (int)(entry - 1) * 16).Take(16).ToArray();
+			}
+			return pages;
+		}
 
 		// The asset monitor's cache: path to checksum.
 		static Dictionary<string, long> MonitorCache(Project p)
@@ -153,6 +188,7 @@ namespace ValreVio.Tests
 				Assert.True(Size(PageFile(p, VT)) > empty);
 				string block = InfoBlock(p);
 				Assert.Matches("\"z\": 0\\.0*[1-9]", block);
+				Assert.Equal((false, 64), Import(p, "Assets/Textures/brick.png"));
 
 				File.WriteAllText(p[Brick], p.Read(Brick).Replace(block, "\"_VTInfoBlock\": { \"x\": 0, \"y\": 0, \"z\": 0, \"w\": 0 }"));
 				p.Run("inspect", VT, "click", "Force Update Materials");
@@ -166,11 +202,13 @@ namespace ValreVio.Tests
 			using (Project p = Setup(true))
 			{
 				long before = Size(PageFile(p, VT));
-				string output = p.Run(Scene("menu", Settings, "click", "Log Build Timing",
+				string output = p.Run(Scene("menu", Settings, "click", "Log Build Timing", "click", "Auto-resize Source Tex.",
 					"texture", "Assets/Materials/grass.mat", "_BumpMap", "Assets/Textures/brick_n.png", "save", "tick", "5"));
 				Assert.DoesNotContain("build took", Step(output, "save"));
 				Assert.Contains("Log: [ValreVio] Incremental build took", Step(output, "tick 5"));
 				Assert.NotEqual(before, Size(PageFile(p, VT)));
+				// Auto-resize off: the new combo's sources keep their import settings.
+				Assert.Equal((true, 2048), Import(p, "Assets/Textures/grass.png"));
 			}
 		}
 
@@ -179,12 +217,19 @@ namespace ValreVio.Tests
 		{
 			using (Project p = Setup(true))
 			{
-				// One build per session: the first commit handles each scene once per editor session.
+				// Two builds in one session both deploy.
 				string hash = Field(p, VT, "m_hashName");
-				Assert.Contains("Deploying draft Virtual Textures", p.Run(Scene("build", "StandaloneLinux64", p["build/draft/game.x86_64"])));
-				string output = p.Run(Scene("menu", Settings, "click", "Deploy Optimized (slower)", "tick", "1", "build", "StandaloneLinux64", p["build/opt/game.x86_64"]));
+				string output = p.Run(Scene("build", "StandaloneLinux64", p["build/draft/game.x86_64"], "build", "StandaloneLinux64", p["build/again/game.x86_64"]));
+				Assert.Contains("Deploying draft Virtual Textures", output);
+				Assert.Equal(File.ReadAllBytes(PageFile(p, VT)), File.ReadAllBytes(p["build/again/game_Data/ValreVio/" + hash]));
+				output = p.Run(Scene("menu", Settings, "click", "Deploy Optimized (slower)", "tick", "1", "build", "StandaloneLinux64", p["build/opt/game.x86_64"]));
 				Assert.DoesNotContain("Deploying draft", output);
-				Assert.NotEqual(Size(p["build/draft/game_Data/ValreVio/" + hash]), Size(p["build/opt/game_Data/ValreVio/" + hash]));
+				// Each entry leads to the same record as in the draft; the records follow each other without a gap.
+				long draftRecords, records;
+				byte[][] draft = Pages(p["build/draft/game_Data/ValreVio/" + hash], out draftRecords), optimized = Pages(p["build/opt/game_Data/ValreVio/" + hash], out records);
+				Assert.Equal(draft, optimized);
+				Assert.Equal(optimized.Count(r => r != null), records);
+				Assert.True(records < draftRecords);
 				Assert.Contains("Only the following build targets are supported", p.Run(Scene("build", "WebGL", p["build/web/index.html"])));
 				Assert.Empty(Directory.GetFiles(p["build/web"], hash, SearchOption.AllDirectories));
 				output = p.Run(Scene("inspect", VT, "cancel", "click", "Rebuild", "build", "StandaloneLinux64", p["build/dirty/game.x86_64"]));
@@ -222,6 +267,9 @@ namespace ValreVio.Tests
 					"set", "Use this tool to set a specific layer - e.g. Virtualized - on all objects that have been assigned ValreVio materials.", "Water",
 					"click", "Assign Layer");
 				Assert.Contains("Log: [ValreVio] Assigned Water to 2 compatible objects.", Step(output, "click \"Assign Layer\""));
+				// The session's scene objects: Water is layer 4; Rock's material is not a ValreVio one.
+				Dictionary<string, int> layers = Object.FindObjectsOfType(typeof(GameObject)).Cast<GameObject>().ToDictionary(g => g.name, g => g.layer);
+				Assert.Equal(new[] { 4, 4, 0 }, new[] { layers["Wall"], layers["Ground"], layers["Rock"] });
 			}
 		}
 
@@ -257,13 +305,13 @@ namespace ValreVio.Tests
 			using (Project p = new Project())
 			{
 				Directory.CreateDirectory(p["Assets/Cache"]);
-				string output = p.Run("menu", Create, "menu", Settings, "answer", "no", "click", "Auto-resize Source Tex.", "click", "Rebuild Before Deploy",
+				// A new project: no page file yet.
+				string output = p.Run("menu", Settings, "answer", "no", "click", "Auto-resize Source Tex.", "click", "Rebuild Before Deploy",
 					"set", "Build Thread Count", "1", "folder", "Assets/Cache", "click", "...");
 				Assert.Matches("-> Do Not Disable\\n[^>]*Toggle Auto-resize Source Tex.: True", output);
 				Assert.Contains("Toggle Rebuild Before Deploy: True", Step(output, "click \"Rebuild Before Deploy\""));
 				Assert.Contains("IntSlider Build Thread Count: 1", Step(output, "set \"Build Thread Count\" 1"));
-				string page = Field(p, NewVT, "m_hashName");
-				Assert.True(File.Exists(p["Assets/Cache/" + page]) && !File.Exists(p["Library/ValreVioPages/" + page]));
+				Assert.Contains("Log: [ValreVio] Cache folder is now located at /Assets/Cache/", Step(output, "click ..."));
 				Assert.Contains("/Assets/Cache/", p.Read("ProjectSettings/AmplifySettings.asset"));
 				output = p.Run("menu", Settings, "click", "R");
 				Assert.Contains("TextField Cache Folder: /Library/ValreVioPages/", Step(output, "click R"));
@@ -283,9 +331,11 @@ namespace ValreVio.Tests
 		{
 			using (Project p = Setup(true))
 			{
-				p.Run(Scene("duplicate", VT, "vt", "Assets/VT 1.asset", "tick", "1"));
+				p.Run(Scene("inspect", VT, "set", "Hardware Level", "High", "click", "Rebuild", "duplicate", VT, "vt", "Assets/VT 1.asset", "tick", "1"));
 				Assert.Equal(new[] { "0", "1" }, new[] { Field(p, VT, "m_assetIndex"), Field(p, "Assets/VT 1.asset", "m_assetIndex") });
-				Assert.Contains("Log: [ValreVio] Detected duplicated Virtual Texture VT 1.", p.Run(Scene("inspect", "Assets/VT 1.asset")));
+				string output = p.Run(Scene("inspect", "Assets/VT 1.asset"));
+				Assert.Contains("Log: [ValreVio] Detected duplicated Virtual Texture VT 1.", output);
+				Assert.Contains("Popup Hardware Level: High", output);
 				Assert.NotEqual(Field(p, VT, "m_hashName"), Field(p, "Assets/VT 1.asset", "m_hashName"));
 				Assert.Matches("\"m_materialFolders\": \\[\\]", p.Read("Assets/VT 1.asset"));
 				Assert.Contains("Assets/Materials", p.Read(VT));
