@@ -336,25 +336,28 @@ namespace ValreVio
 				int maxV = 1;
 				for( int i = 0; i < allAssets.Length; i++ )
 				{
-					// Any asset path starting with the prefix is tried; only names ending in a
+					// Any asset path starting with the prefix is tried; only those whose rest is a
 					// suffix that parses count toward the grid.
 					if( allAssets[ i ].StartsWith( prefix ) )
 					{
 						string remainingString = Path.GetFileNameWithoutExtension( allAssets[ i ] );
 						remainingString = remainingString.Remove( 0, remainingString.LastIndexOf( '/' ) + 1 );
+						// What follows the prefix, without extension, must be the tile suffix alone:
+						// "_1002" or "u2_v1", not "wall_1001" of another set or "/a" in a folder.
+						string rest = Path.ChangeExtension( allAssets[ i ].Substring( prefix.Length ), null );
 
 						if( udim )
 						{
 							// UDIM has a repeating 1 to 9 pattern on the last decimal slot
 							// Please see http://download.autodesk.com/us/maya/2009help/files/index.htm
 							int u;
-							// The last four characters must form a number from 1001 to 1999. The
+							// The suffix's four digits must form a number from 1001 to 1999. The
 							// tile index (number minus 1000) drives the row count, and its last
 							// digit, with 0 read as ten, drives the column count. For example,
 							// tiles 1001, 1002 and 1012 give maxU1 12 and last digits up to 2, so
 							// the grid is 2 wide and (12-1)/10+1 = 2 high; tiles 1001 to
 							// 1010 make one row.
-							if( int.TryParse( remainingString.Substring( remainingString.Length - 4, 4 ), out u ) && u >= 1001 && u <= 1999 )
+							if( rest.Length == 5 && int.TryParse( rest.Substring( 1 ), out u ) && u >= 1001 && u <= 1999 )
 							{
 								u -= 1000;
 								maxU1 = Mathf.Max( maxU1, u );
@@ -375,13 +378,13 @@ namespace ValreVio
 							string regexPattern = "";
 							if( opOrOpyO || direOrDire0 )
 							{
-								suffix = remainingString.Substring( remainingString.LastIndexOf( 'u' ) );
-								regexPattern = "u([0-9]+)_v([0-9]+)";
+								suffix = rest;
+								regexPattern = "^u([0-9]+)_v([0-9]+)$";
 							}
 							else if( topOrTop0 )
 							{
-								suffix = remainingString.Substring( remainingString.LastIndexOf( 'x' ) );
-								regexPattern = "x([0-9]+)_y([0-9]+)";
+								suffix = rest;
+								regexPattern = "^x([0-9]+)_y([0-9]+)$";
 							}
 
 							Match match = Regex.Match( suffix, regexPattern );

@@ -46,13 +46,14 @@ namespace ValreVio
 		// Import from disk
 		private void ImportDB()
 		{
+			FileStream fileStream = null;
 			try
 			{
 				// Layout: the signature string and the entry count as Int32, then for each entry
 				// the path and GUID as length-prefixed strings and the checksum and timestamp as
 				// Int64, matching ExportDB. Any failure is swallowed, and entries read before it
-				// are kept.
-				FileStream fileStream = new FileStream( InternalEditor.AmplifyCachePath + Filename, FileMode.Open, FileAccess.Read );
+				// are kept; the file is closed either way.
+				fileStream = new FileStream( InternalEditor.AmplifyCachePath + Filename, FileMode.Open, FileAccess.Read );
 				BinaryReader reader = new BinaryReader( fileStream );
 				if( reader.ReadString() != Signature )
 				{
@@ -82,6 +83,11 @@ namespace ValreVio
 				fileStream.Close();
 			}
 			catch( System.Exception ) { }
+			finally
+			{
+				if( fileStream != null )
+					fileStream.Close();
+			}
 		}
 
 		// Export to disk

@@ -15,6 +15,7 @@ namespace ValreVio
 		private int offset;
 		private int count;
 		private int result;
+		private System.Exception error;
 
 		public AsyncRead( Stream stream, byte[] array, int offset, int count )
 		{
@@ -31,15 +32,30 @@ namespace ValreVio
 		private static void AsyncReadCallback( object state )
 		{
 			AsyncRead asyncState = (AsyncRead)state;
-			asyncState.result = asyncState.stream.Read( asyncState.array, asyncState.offset, asyncState.count );
-			asyncState.handle.Set();
+			try
+			{
+				asyncState.result = asyncState.stream.Read( asyncState.array, asyncState.offset, asyncState.count );
+			}
+			catch( System.Exception e )
+			{
+				// Kept for EndRead, which throws it on the caller's thread.
+				asyncState.error = e;
+			}
+			finally
+			{
+				asyncState.handle.Set();
+			}
 		}
 
 		public int EndRead()
 		{
 			// Blocks until the worker sets the event after its read, so the count is final; the
-			// caller must not touch the stream or buffer before this returns.
+			// caller must not touch the stream or buffer before this returns. A failed read
+			// throws its exception here.
 			handle.WaitOne();
+			handle.Close();
+			if( error != null )
+				throw error;
 			return result;
 		}
 	}

@@ -492,7 +492,7 @@ namespace ValreVio
 
 				// Progress divides by one less than the total, so the last page reaches 1.0: for
 				// example, with a total of 101, page 50 gives 0.5 and page 100 gives 1.0.
-				float progress = (float)build.pageCount / (build.pageTotalCount - 1);
+				float progress = (float)build.pageCount / Math.Max(build.pageTotalCount - 1, 1u);
 
 				int progressI = Mathf.RoundToInt(progress * 100.0f);
 				// The text changes only when the rounded percentage rises: for example, 0.504

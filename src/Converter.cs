@@ -256,8 +256,9 @@ namespace ValreVio
 			{
 				bool validated = false;
 				Material mat = AssetDatabase.LoadAssetAtPath( pathList[ i ], typeof( Material ) ) as Material;
+				Texture diffuse, normal;
 
-				if( mat != null && filter.Contains( mat.shader.name ) )
+				if( mat != null && filter.Contains( mat.shader.name ) && CheckMaterialFilter( mat, out diffuse, out normal ) )
 				{
 					// The virtual-texturing shader is looked up by prefixing the source shader
 					// name. For example, "Standard" becomes "ValreVio/Standard". A missing
@@ -266,8 +267,6 @@ namespace ValreVio
 					Shader ats = Shader.Find( shaderName );
 					if( ats != null )
 					{
-						Texture diffuse = mat.HasProperty( "_MainTex" ) ? mat.GetTexture( "_MainTex" ) : null;
-						Texture normal = mat.HasProperty( "_BumpMap" ) ? mat.GetTexture( "_BumpMap" ) : null;
 						string diffusePath = diffuse != null ? AssetDatabase.GetAssetPath( diffuse ) : "";
 						string normalPath = normal != null ? AssetDatabase.GetAssetPath( normal ) : "";
 

@@ -680,8 +680,9 @@ namespace ValreVio
 
 			if( changedAssets.Count > 0 )
 			{
-				// Replaces any pending set and pushes the start 0.25 s ahead, so a burst of
+				// Merges with any pending set and pushes the start 0.25 s ahead, so a burst of
 				// imports is collected into one build.
+				changedAssets.UnionWith( m_scheduledBuildAssets );
 				m_scheduledBuildAssets = changedAssets;
 				m_scheduledBuildTime = Time.realtimeSinceStartup + 0.25f;
 				m_scheduledBuild = true;
@@ -867,7 +868,10 @@ namespace ValreVio
 
 			TextureCollector collector = new TextureCollector( m_monitor, asset );
 			if( !collector.Collect() )
+			{
+				collector.Destroy();
 				return;
+			}
 
 			if( asset.Dirty || collector.Collection.m_added.Count > 0 || collector.Collection.m_removed.Count > 0 )
 			{
@@ -1105,9 +1109,9 @@ namespace ValreVio
 				foreach( VirtualTextureBase virtualAsset in s_projectAssets.Values )
 				{
 					virtualAsset.RequestRebuild();
-					// BuildCheck is repeated until the asset is no longer dirty, so one pass that
-					// leaves it dirty is followed by another.
-					while( virtualAsset.Dirty )
+					// BuildCheck runs once; a cancelled or failed rebuild leaves the asset dirty
+					// rather than asking again.
+					if( virtualAsset.Dirty )
 						Instance.BuildCheck( virtualAsset );
 				}
 			}
@@ -1164,9 +1168,9 @@ namespace ValreVio
 			var assetsToProcess = new List<VirtualTextureBase>();
 			foreach( var asset in ValreVioManagerBase.Instance.VirtualTextures )
 			{
-				// Assets are keyed by page file path, so an asset used by several scenes is
-				// validated and deployed once.
-				if( asset != null && !s_projectAssets.ContainsKey( asset.PageFilePath ) )
+				// Assets are keyed by page file path, so an asset used by several scenes, or listed
+				// twice, is validated and deployed once.
+				if( asset != null && !s_projectAssets.ContainsKey( asset.PageFilePath ) && !assetsToProcess.Contains( asset ) )
 				{
 					assetsToProcess.Add( asset );
 				}

@@ -139,7 +139,7 @@ namespace ValreVio
 
 				// Folders outside the project are refused because the stored setting is relative
 				// to the project root.
-				if (!targetCacheFolder.StartsWith(currentFolder)) {
+				if (!(targetCacheFolder + "/").StartsWith(currentFolder + "/")) {
 					Debug.LogWarning("[ValreVio] Cache folder change failed. You must select a folder inside the current project \"" + currentFolder.Substring(currentFolder.LastIndexOf('/') + 1) + "\".");
 				}
 				else if (!Directory.Exists(targetCacheFolder)) {

@@ -122,7 +122,10 @@ namespace ValreVio
 					wr.Write(0);
 				}
 			}
-			catch (Exception) { }
+			catch (Exception)
+			{
+				Debug.LogWarning("[ValreVio] Failed saving \"" + RelativePath + "\".");
+			}
 		}
 	};
 }

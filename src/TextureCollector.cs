@@ -382,8 +382,9 @@ namespace ValreVio
 			// collect materials from them
 			List<string> filterMatPaths = FilterMaterials( assetPaths, m_searchPaths );
 
-			m_postProcessList = new Dictionary<string, TextureDesc>();
-			m_restoreList = new Dictionary<string, TextureDesc>();
+			// Lists committed by an earlier Collect stay until this one completes.
+			m_postProcessList = m_postProcessList ?? new Dictionary<string, TextureDesc>();
+			m_restoreList = m_restoreList ?? new Dictionary<string, TextureDesc>();
 
 			m_materials = new Dictionary<string, System.Object>();
 
@@ -445,7 +446,7 @@ namespace ValreVio
 					m_previousMats[ mat ] = scene.SignatureHash;
 				}
 				// Previous combos lose their material lists here. Reused combos are then refilled
-				// below with only the materials still mapping to them.
+				// below with only the materials still mapping to them; a cancel gives the lists back.
 				scene.m_materials.Clear();
 			}
 
@@ -500,9 +501,9 @@ namespace ValreVio
 				// optimization step 02 - lookup combo from new results
 				TextureCombo newCombo;
 				currCombos.TryGetValue( signature, out newCombo );
-				// A combo from the previous collection is registered in currCombos once, so later
-				// materials with the same signature find it there.
-				if ( combo == null && newCombo != null )
+				// A combo registered in currCombos, the previous one or the one rebuilt for an
+				// earlier material, is shared by later materials with the same signature.
+				if ( newCombo != null )
 				{
 					combo = newCombo;
 				}
@@ -584,6 +585,15 @@ namespace ValreVio
 					m_progressBar.Update( "Collecting.....  " + currIdx + " of " + count, 0.5f + progress * 0.5f, ref canceled );
 					if ( canceled )
 					{
+						foreach ( var scene in sourceCombos )
+						{
+							scene.m_materials.Clear();
+							foreach ( var mat in m_previousMats )
+							{
+								if ( mat.Value == scene.SignatureHash )
+									scene.m_materials.Add( mat.Key );
+							}
+						}
 						return false;
 					}
 					roundProgress = progr;

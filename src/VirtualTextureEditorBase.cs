@@ -18,8 +18,8 @@ namespace ValreVio
 		}
 
 		/// <summary>
-		/// Removes the static handler when any editor instance is finalised. The static constructor
-		/// added it only once.
+		/// Removes the handler this instance added in OnEnable when it is finalised; the one the
+		/// static constructor added stays.
 		/// </summary>
 		~VirtualTextureEditorBase()
 		{
@@ -75,6 +75,7 @@ namespace ValreVio
 
 		public void OnEnable()
 		{
+			EditorApplication.playmodeStateChanged += OnPlaymodeStateChanged;
 			// The asset is only made unique after CheckInstance returns true.
 			if (InternalEditor.CheckInstance())
 			{
