@@ -491,7 +491,8 @@ namespace ValreVio
 				NativeEditor.PageBuilder_UpdateState(ref build, userCanceled ? 1u : 0u);
 
 				// Progress divides by one less than the total, so the last page reaches 1.0: for
-				// example, with a total of 101, page 50 gives 0.5 and page 100 gives 1.0.
+				// example, with a total of 101, page 50 gives 0.5 and page 100 gives 1.0. A total of
+				// one divides by one.
 				float progress = (float)build.pageCount / Math.Max(build.pageTotalCount - 1, 1u);
 
 				int progressI = Mathf.RoundToInt(progress * 100.0f);

@@ -72,7 +72,8 @@ namespace ValreVio.Tests
 			using (Project p = new Project("Assets/Textures/a.png:200x100", "Assets/Textures/b.png:300x300"))
 			{
 				Rules.Build(p);
-				List<string> actions = new List<string>();
+				// A second material on a's textures shares the rebuilt combo.
+				List<string> actions = new List<string> { "duplicate", "Assets/Materials/a.mat" };
 				int height = 100;
 				if (change == "checksum")
 				{
@@ -95,6 +96,7 @@ namespace ValreVio.Tests
 				Assert.Equal(removed["m_signature"].ToString(), added["m_signature"].ToString());
 				Assert.Equal(200, (int)added["m_width"]);
 				Assert.Equal(height, (int)added["m_height"]);
+				Assert.Equal(2, added["m_materials"].AsArray().Count);
 				Assert.Equal(0, (int)added["m_layers"][0]["m_wrapMode"]);
 				Assert.Equal(Rules.Crc(File.ReadAllBytes(p["Assets/Textures/a.png"])), (uint)(long)added["m_layers"][0]["m_crc"]);
 				Assert.Equal(2, Rules.Combos(p, "m_current").Count);

@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using UnityEditor;
 using Xunit;
 
@@ -19,6 +21,48 @@ namespace ValreVio.Tests
 			string location;
 			Assert.Equal(expected != "", InternalEditor.ValidateDeployment(target, build, out location));
 			Assert.Equal(expected, location);
+		}
+
+		// A read of the deploy copy that fails ends in its exception.
+		[Fact]
+		public void FailedReadThrowsAtItsEnd()
+		{
+			MemoryStream closed = new MemoryStream(new byte[8]);
+			closed.Dispose();
+			AsyncRead read = new AsyncRead(closed, new byte[8], 0, 8);
+			Assert.Throws<ObjectDisposedException>(() => read.EndRead());
+		}
+
+		// An inspector closed and collected leaves the play mode handler: leaving play mode starts the editor again.
+		[Fact]
+		public void PlayModeRestartsTheEditorAfterAnInspectorIsCollected()
+		{
+			using (Project p = new Project())
+			{
+				Rules.In(p, () =>
+				{
+					Host.LoadEditor(typeof(InternalEditor).Assembly, typeof(VirtualTextureBase).Assembly);
+					try
+					{
+						OpenAndCloseInspector();
+						GC.Collect();
+						GC.WaitForPendingFinalizers();
+						Host.EnterPlayMode();
+						Host.ExitPlayMode();
+						Assert.True(InternalEditor.Instance.Started);
+					}
+					finally
+					{
+						Host.EnterPlayMode();
+					}
+				});
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static void OpenAndCloseInspector()
+		{
+			UnityEngine.Object.DestroyImmediate(Editor.CreateEditor(UnityEngine.ScriptableObject.CreateInstance(typeof(VirtualTexture))));
 		}
 
 		const string Move = "Assets/Cache";

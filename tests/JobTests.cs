@@ -217,10 +217,11 @@ namespace ValreVio.Tests
 		{
 			using (Project p = Setup(true))
 			{
-				// Two builds in one session both deploy.
+				// Two builds in one session both deploy; the asset listed twice is taken once.
 				string hash = Field(p, VT, "m_hashName");
-				string output = p.Run(Scene("build", "StandaloneLinux64", p["build/draft/game.x86_64"], "build", "StandaloneLinux64", p["build/again/game.x86_64"]));
+				string output = p.Run(Scene("vt", VT, "build", "StandaloneLinux64", p["build/draft/game.x86_64"], "build", "StandaloneLinux64", p["build/again/game.x86_64"]));
 				Assert.Contains("Deploying draft Virtual Textures", output);
+				Assert.DoesNotContain("Error:", output);
 				Assert.Equal(File.ReadAllBytes(PageFile(p, VT)), File.ReadAllBytes(p["build/again/game_Data/ValreVio/" + hash]));
 				output = p.Run(Scene("menu", Settings, "click", "Deploy Optimized (slower)", "tick", "1", "build", "StandaloneLinux64", p["build/opt/game.x86_64"]));
 				Assert.DoesNotContain("Deploying draft", output);
@@ -235,6 +236,11 @@ namespace ValreVio.Tests
 				output = p.Run(Scene("inspect", VT, "cancel", "click", "Rebuild", "build", "StandaloneLinux64", p["build/dirty/game.x86_64"]));
 				Assert.Contains("Error: [ValreVio] Missing or invalid page file for Assets/VT.asset", output);
 				Assert.False(File.Exists(p["build/dirty/game_Data/ValreVio/" + hash]));
+				// The rebuild before deploy, canceled, is not run again.
+				output = p.Run(Scene("menu", Settings, "click", "Log Build Timing", "click", "Rebuild Before Deploy", "tick", "1",
+					"cancel", "build", "StandaloneLinux64", p["build/kept/game.x86_64"]));
+				Assert.DoesNotContain("build took", output);
+				Assert.True(File.Exists(p["build/kept/game_Data/ValreVio/" + hash]));
 			}
 		}
 
@@ -245,12 +251,14 @@ namespace ValreVio.Tests
 			{
 				Directory.CreateDirectory(p["extra"]);
 				File.WriteAllBytes(p["extra/UBER.unitypackage"], new byte[0]);
-				string output = p.Run("materials", "Assets/Textures", "Standard", "Assets/Legacy",
+				// grass.mat, with no texture left, is not converted.
+				string output = p.Run("materials", "Assets/Textures", "Standard", "Assets/Legacy", "texture", "Assets/Legacy/grass.mat", "_MainTex", "none",
 					"add", "Assets/ValreVio/Integrations/UBER.unitypackage", p["extra/UBER.unitypackage"],
 					"menu", Tools, "set", "Search Folder", "Assets/Legacy", "answer", "yes", "click", "Unity to Virtual");
 				Assert.Contains("Do you wish to install ValreVio 2 integration for UBER ? [Yes/No] -> Yes", output);
 				Assert.Contains("Log: Imported package Assets/ValreVio/Integrations/UBER.unitypackage", output);
 				Assert.Equal("ValreVio/Standard", Field(p, "Assets/Legacy/brick.mat", "shader"));
+				Assert.Equal("Standard", Field(p, "Assets/Legacy/grass.mat", "shader"));
 				p.Run("menu", Tools, "set", "Search Folder", "Assets/Legacy", "click", "Virtual to Unity");
 				Assert.Equal("Standard", Field(p, "Assets/Legacy/brick.mat", "shader"));
 			}
@@ -333,10 +341,14 @@ namespace ValreVio.Tests
 			{
 				p.Run(Scene("inspect", VT, "set", "Hardware Level", "High", "click", "Rebuild", "duplicate", VT, "vt", "Assets/VT 1.asset", "tick", "1"));
 				Assert.Equal(new[] { "0", "1" }, new[] { Field(p, VT, "m_assetIndex"), Field(p, "Assets/VT 1.asset", "m_assetIndex") });
-				string output = p.Run(Scene("inspect", "Assets/VT 1.asset"));
+				// Found from the original's inspector, the duplicate (the later file) is the one reset.
+				File.SetLastWriteTime(p["Assets/VT 1.asset"], DateTime.Now.AddMinutes(1));
+				string hash = Field(p, VT, "m_hashName");
+				string output = p.Run(Scene("inspect", VT, "inspect", "Assets/VT 1.asset"));
 				Assert.Contains("Log: [ValreVio] Detected duplicated Virtual Texture VT 1.", output);
-				Assert.Contains("Popup Hardware Level: High", output);
-				Assert.NotEqual(Field(p, VT, "m_hashName"), Field(p, "Assets/VT 1.asset", "m_hashName"));
+				Assert.Contains("Popup Hardware Level: High", Step(output, "inspect \"Assets/VT 1.asset\""));
+				Assert.Equal(hash, Field(p, VT, "m_hashName"));
+				Assert.NotEqual(hash, Field(p, "Assets/VT 1.asset", "m_hashName"));
 				Assert.Matches("\"m_materialFolders\": \\[\\]", p.Read("Assets/VT 1.asset"));
 				Assert.Contains("Assets/Materials", p.Read(VT));
 			}

@@ -109,6 +109,10 @@ namespace ValreVio.Tests
 		[InlineData("rock_x00_y00 rock_x01_y01", "rock_x00_y00", UVGridType.TopLeft0, 2, 2)]
 		[InlineData("rock_1001 other_1002", "rock_1001", UVGridType.None, 1, 1)]
 		[InlineData("brick_1002 brick_1003", "brick_1002", UVGridType.None, 1, 1)]
+		// Other names sharing the prefix: a set of its own, names without the letter, files in a folder of the name.
+		[InlineData("rock_1001 rock_1002 rockwall_1003 rock/a", "rock_1001", UVGridType.UDIM, 2, 1)]
+		[InlineData("rock_u0_v0 rock_u1_v0 rock_stone", "rock_u0_v0", UVGridType.DirectX, 2, 1)]
+		[InlineData("rock_x0_y0 rock_x0_y1 rock_stone", "rock_x0_y0", UVGridType.TopLeft, 1, 2)]
 		public void TextureGridFromTileNames(string images, string image, UVGridType type, int width, int height)
 		{
 			string[] names = images.Split(' ');
@@ -193,6 +197,8 @@ namespace ValreVio.Tests
 				WriteCache(p, "{00000000-0000-0000-0000-000000000000}", cache);
 
 				p.Run();
+				// The rejected file was closed: no one else holds it.
+				new FileStream(p[CacheFile], FileMode.Open, FileAccess.Read, FileShare.None).Dispose();
 				cache = ReadCache(p, out string written);
 				Assert.Equal(signature, written);
 				Assert.Equal(Rules.Crc(File.ReadAllBytes(p["Assets/T/a.png"])), (uint)cache["Assets/T/a.png"].Crc);
