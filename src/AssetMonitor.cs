@@ -294,54 +294,54 @@ namespace ValreVio
 			type = UVGridType.None;
 			width = height = 1;
 
-			// For "rock_u0_v0.png", tmp is "u0_v0" and tmp2 is "k_u0_v0"; for "rock_u00_v00.png",
-			// tmp2 is "u00_v00".
-			string tmp = path.Substring( path.LastIndexOf( '.' ) - 5, 5 );
-			string tmp2 = path.Substring( path.LastIndexOf( '.' ) - 7, 7 );
+			// For "rock_u0_v0.png", shortSuffix is "u0_v0" and longSuffix is "k_u0_v0"; for
+			// "rock_u00_v00.png", longSuffix is "u00_v00".
+			string shortSuffix = path.Substring( path.LastIndexOf( '.' ) - 5, 5 );
+			string longSuffix = path.Substring( path.LastIndexOf( '.' ) - 7, 7 );
 			// UDIM
-			bool udim = ( tmp == ".1001" || tmp == "_1001" );
+			bool udim = ( shortSuffix == ".1001" || shortSuffix == "_1001" );
 			// OpenGL
-			bool openGL = ( tmp == "u1_v1" );
+			bool openGL = ( shortSuffix == "u1_v1" );
 			// OpenGL 0 indexed
-			bool openGL0 = ( tmp2 == "u01_v01" );
+			bool openGL0 = ( longSuffix == "u01_v01" );
 			// DirectX
-			bool directX = ( tmp == "u0_v0" );
+			bool directX = ( shortSuffix == "u0_v0" );
 			// DirectX 0 indexed
-			bool directX0 = ( tmp2 == "u00_v00" );
+			bool directX0 = ( longSuffix == "u00_v00" );
 			// TopLeft
-			bool topLeft = ( tmp == "x0_y0" );
+			bool topLeft = ( shortSuffix == "x0_y0" );
 			// TopLeft 0 indexed
-			bool topLeft0 = ( tmp2 == "x00_y00" );
+			bool topLeft0 = ( longSuffix == "x00_y00" );
 
 			// Zero-padded forms strip the seven-character suffix when building the prefix; the
 			// others strip five.
-			string last4Or6 = ( openGL0 || directX0 || topLeft0 ) ? tmp2 : tmp;
-			bool opOrOpyO = ( openGL || openGL0 );
-			bool direOrDire0 = ( directX || directX0 );
-			bool topOrTop0 = ( topLeft || topLeft0 );
+			string tileSuffix = ( openGL0 || directX0 || topLeft0 ) ? longSuffix : shortSuffix;
+			bool anyOpenGL = ( openGL || openGL0 );
+			bool anyDirectX = ( directX || directX0 );
+			bool anyTopLeft = ( topLeft || topLeft0 );
 
-			if( udim || opOrOpyO || direOrDire0 || topOrTop0 )
+			if( udim || anyOpenGL || anyDirectX || anyTopLeft )
 			{
 				string extension = Path.GetExtension( path );
 				// For "Assets/T/rock_1001.png", removing "_1001" and ".png" leaves the prefix
 				// "Assets/T/rock", which every tile of the set must start with.
-				string prefix = path.Remove( path.Length - ( last4Or6.Length + extension.Length ) );
+				string prefix = path.Remove( path.Length - ( tileSuffix.Length + extension.Length ) );
 
 				string[] allAssets = AssetDatabase.GetAllAssetPaths();
 
 				SortedDictionary<string, string> textureList = ( tiles != null ) ? new SortedDictionary<string, string>() : null;
 
-				int maxU1 = 1;
-				int maxV1 = 1;
-				int maxV = 1;
+				int maxTile = 1;
+				int columns = 1;
+				int rows = 1;
 				for( int i = 0; i < allAssets.Length; i++ )
 				{
 					// Any asset path starting with the prefix is tried; only those whose rest is a
 					// suffix that parses count toward the grid.
 					if( allAssets[ i ].StartsWith( prefix ) )
 					{
-						string remainingString = Path.GetFileNameWithoutExtension( allAssets[ i ] );
-						remainingString = remainingString.Remove( 0, remainingString.LastIndexOf( '/' ) + 1 );
+						string tileName = Path.GetFileNameWithoutExtension( allAssets[ i ] );
+						tileName = tileName.Remove( 0, tileName.LastIndexOf( '/' ) + 1 );
 						// What follows the prefix, without extension, must be the tile suffix alone:
 						// "_1002" or "u2_v1", not "wall_1001" of another set or "/a" in a folder.
 						string rest = Path.ChangeExtension( allAssets[ i ].Substring( prefix.Length ), null );
@@ -354,40 +354,37 @@ namespace ValreVio
 							// The suffix's four digits must form a number from 1001 to 1999. The
 							// tile index (number minus 1000) drives the row count, and its last
 							// digit, with 0 read as ten, drives the column count. For example,
-							// tiles 1001, 1002 and 1012 give maxU1 12 and last digits up to 2, so
+							// tiles 1001, 1002 and 1012 give maxTile 12 and last digits up to 2, so
 							// the grid is 2 wide and (12-1)/10+1 = 2 high; tiles 1001 to
 							// 1010 make one row.
 							if( rest.Length == 5 && int.TryParse( rest.Substring( 1 ), out u ) && u >= 1001 && u <= 1999 )
 							{
 								u -= 1000;
-								maxU1 = Mathf.Max( maxU1, u );
-								if( int.TryParse( remainingString.Substring( remainingString.Length - 1, 1 ), out u ) )
+								maxTile = Mathf.Max( maxTile, u );
+								if( int.TryParse( tileName.Substring( tileName.Length - 1, 1 ), out u ) )
 								{
-									maxV1 = ( u == 0 ) ? 10 : Mathf.Max( maxV1, u );
+									columns = ( u == 0 ) ? 10 : Mathf.Max( columns, u );
 								}
 
 								if( textureList != null )
 								{
-									textureList.Add( remainingString, remainingString );
+									textureList.Add( tileName, tileName );
 								}
 							}
 						}
-						else if( opOrOpyO || direOrDire0 || topOrTop0 )
+						else if( anyOpenGL || anyDirectX || anyTopLeft )
 						{
-							string suffix = "";
 							string regexPattern = "";
-							if( opOrOpyO || direOrDire0 )
+							if( anyOpenGL || anyDirectX )
 							{
-								suffix = rest;
 								regexPattern = "^u([0-9]+)_v([0-9]+)$";
 							}
-							else if( topOrTop0 )
+							else if( anyTopLeft )
 							{
-								suffix = rest;
 								regexPattern = "^x([0-9]+)_y([0-9]+)$";
 							}
 
-							Match match = Regex.Match( suffix, regexPattern );
+							Match match = Regex.Match( rest, regexPattern );
 							if( match.Success )
 							{
 								int u;
@@ -398,19 +395,19 @@ namespace ValreVio
 									// the largest index into a count: rock_u0_v0 to rock_u2_v1
 									// give a grid 3 wide and 2 high. OpenGL numbers are used as
 									// they are.
-									u += ( ( direOrDire0 || topOrTop0 ) ? 1 : 0 );
-									maxV1 = Mathf.Max( maxV1, u );
+									u += ( ( anyDirectX || anyTopLeft ) ? 1 : 0 );
+									columns = Mathf.Max( columns, u );
 								}
 
 								if( int.TryParse( match.Groups[ 2 ].Value, out u ) )
 								{
-									u += ( ( direOrDire0 || topOrTop0 ) ? 1 : 0 );
-									maxV = Mathf.Max( maxV, u );
+									u += ( ( anyDirectX || anyTopLeft ) ? 1 : 0 );
+									rows = Mathf.Max( rows, u );
 								}
 
 								if( textureList != null )
 								{
-									textureList.Add( remainingString, remainingString );
+									textureList.Add( tileName, tileName );
 								}
 							}
 						}
@@ -418,14 +415,14 @@ namespace ValreVio
 				}
 
 				// Only the largest indices matter, so gaps in a set do not shrink the grid.
-				int MapHeight = udim ? ( ( maxU1 - 1 ) / 10 + 1 ) : maxV;
-				int MapWidth = maxV1;
+				int mapHeight = udim ? ( ( maxTile - 1 ) / 10 + 1 ) : rows;
+				int mapWidth = columns;
 
 				// A single tile leaves the outputs at None and 1x1.
-				if( MapWidth > 1 || MapHeight > 1 )
+				if( mapWidth > 1 || mapHeight > 1 )
 				{
-					height = MapHeight;
-					width = MapWidth;
+					height = mapHeight;
+					width = mapWidth;
 					if( udim )
 					{
 						type = UVGridType.UDIM;
