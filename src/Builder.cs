@@ -436,14 +436,11 @@ namespace ValreVio
 		{
 			Dictionary<string, object> dict = new Dictionary<string, object>();
 
-			List<TextureCombo> current = new List<TextureCombo>();
-			List<TextureCombo> removed = new List<TextureCombo>();
 			// The collection's lists are passed on as they are, not copied, so the JSON reflects
 			// their state at serialization time.
+			List<TextureCombo> current = collection.m_current;
+			List<TextureCombo> removed = collection.m_removed;
 			List<TextureCombo> added = collection.m_added;
-
-			current = collection.m_current;
-			removed = collection.m_removed;
 
 			// The top-level keys Asset, Planes, Current, Removed and Added form the build order
 			// that the native builder receives as JSON.
@@ -480,14 +477,14 @@ namespace ValreVio
 
 			ProgressBarOpen("ValreVio - Building " + asset.name, "Please wait...", 0.0f, true);
 
-			int progressOldI = 0;
+			int lastPercent = 0;
 
-			// Polls until the native builder reports state 3; state 1 is labeled as removal, and
-			// any other state as building.
-			while (build.state != 3)
+			// Polls until the native builder reports STATE_FINISHED; STATE_REMOVING is labeled as
+			// removal, and any other state as building.
+			while (build.state != (uint)NativeEditor.BuildState.STATE_FINISHED)
 			{
-				// Passes 1 once the user has canceled; the loop still waits for state 3 before it
-				// finishes.
+				// Passes 1 once the user has canceled; the loop still waits for STATE_FINISHED before
+				// it finishes.
 				NativeEditor.PageBuilder_UpdateState(ref build, userCanceled ? 1u : 0u);
 
 				// Progress divides by one less than the total, so the last page reaches 1.0: for
@@ -495,20 +492,20 @@ namespace ValreVio
 				// one divides by one.
 				float progress = (float)build.pageCount / Math.Max(build.pageTotalCount - 1, 1u);
 
-				int progressI = Mathf.RoundToInt(progress * 100.0f);
+				int percent = Mathf.RoundToInt(progress * 100.0f);
 				// The text changes only when the rounded percentage rises: for example, 0.504
 				// rounds to 50. When it stays the same, the loop sleeps 50 ms before the next
 				// poll.
-				if (progressI > progressOldI)
+				if (percent > lastPercent)
 				{
-					progressString = (build.state == 1) ? "Removing.....  " : "Building.....  ";
+					progressString = (build.state == (uint)NativeEditor.BuildState.STATE_REMOVING) ? "Removing.....  " : "Building.....  ";
 					progressString += build.pageCount + " of " + build.pageTotalCount;
 				}
 
 				ProgressBarUpdate(progressString, progress, ref userCanceled);
 
 				// 50ms update time, 20fps, will reduce CPU thrash and frame stalling because of it.
-				if (progressI == progressOldI) Thread.Sleep(50); else progressOldI = progressI;
+				if (percent == lastPercent) Thread.Sleep(50); else lastPercent = percent;
 			}
 
 			// The progress bar closes before PageBuilder_Finish releases the native build.
