@@ -263,7 +263,7 @@ namespace ValreVio
 					{
 						string path = toAddEntries[ i ];
 						Add( path );
-						UpdateProgressBar( "Hashing.....  " + step + " of " + totalSteps + "   " + Path.GetFileName( path ), (float)step / (float)totalSteps );
+						UpdateProgressBar( "Hashing.....  " + step + " of " + totalSteps + "   " + Path.GetFileName( path ), (float)step / totalSteps );
 						step++;
 					}
 
@@ -271,7 +271,7 @@ namespace ValreVio
 					{
 						string path = toChangeEntries[ i ];
 						Change( path );
-						UpdateProgressBar( "Hashing.....  " + step + " of " + totalSteps + "   " + Path.GetFileName( path ), (float)step / (float)totalSteps );
+						UpdateProgressBar( "Hashing.....  " + step + " of " + totalSteps + "   " + Path.GetFileName( path ), (float)step / totalSteps );
 						step++;
 					}
 				}

@@ -264,8 +264,8 @@ namespace ValreVio
 					// name. For example, "Standard" becomes "ValreVio/Standard". A missing
 					// counterpart only logs a warning and the material is left unchanged.
 					string shaderName = "ValreVio/" + mat.shader.name;
-					Shader ats = Shader.Find( shaderName );
-					if( ats != null )
+					Shader virtualShader = Shader.Find( shaderName );
+					if( virtualShader != null )
 					{
 						string diffusePath = diffuse != null ? AssetDatabase.GetAssetPath( diffuse ) : "";
 						string normalPath = normal != null ? AssetDatabase.GetAssetPath( normal ) : "";
@@ -292,9 +292,9 @@ namespace ValreVio
 							if( !string.IsNullOrEmpty( normalPath ) )
 								InternalEditor.PostProcessSingleTexture( normalPath );
 
-							mat.shader = ats;
+							mat.shader = virtualShader;
 
-							ats = null;
+							virtualShader = null;
 							validated = true;
 							saveQueue.Add( mat );
 							m_convertedCount += 1;
@@ -316,7 +316,7 @@ namespace ValreVio
 				// The bar is refreshed only when progress advances by at least 0.1%, since
 				// RoundToInt(progress * 1000) must exceed the last step. With 5000 materials it
 				// updates about every 5 items, not on every one.
-				float progress = (float)( i + 1 ) / (float)pathList.Count;
+				float progress = (float)( i + 1 ) / pathList.Count;
 				int currStep = Mathf.RoundToInt( progress * 1000f );
 				if( currStep > m_lastStep )
 				{
@@ -374,8 +374,8 @@ namespace ValreVio
 					string shaderName = mat.shader.name.Remove( 0, "ValreVio/".Length );
 					if( filter.Contains( shaderName ) )
 					{
-						Shader unity = Shader.Find( shaderName );
-						if( unity != null )
+						Shader unityShader = Shader.Find( shaderName );
+						if( unityShader != null )
 						{
 							var diffuse = mat.HasProperty( "_MainTex" ) ? mat.GetTexture( "_MainTex" ) : null;
 							var normal = mat.HasProperty( "_BumpMap" ) ? mat.GetTexture( "_BumpMap" ) : null;
@@ -392,9 +392,9 @@ namespace ValreVio
 							if( !string.IsNullOrEmpty( normalPath ) )
 								InternalEditor.RestoreSingleTexture( normalPath );
 
-							mat.shader = unity;
+							mat.shader = unityShader;
 
-							unity = null;
+							unityShader = null;
 							validated = true;
 							saveQueue.Add( mat );
 							m_convertedCount += 1;
@@ -402,7 +402,7 @@ namespace ValreVio
 					}
 				}
 
-				float progress = (float)( i + 1 ) / (float)pathList.Count;
+				float progress = (float)( i + 1 ) / pathList.Count;
 				int currStep = Mathf.RoundToInt( progress * 1000f );
 				if( currStep > m_lastStep )
 				{
@@ -439,7 +439,7 @@ namespace ValreVio
 		{
 			var paths = AssetDatabase.GetAllAssetPaths();
 			string pkgName = "";
-			if( m_alloyShaders3 && !global::ThirdPartyInstall.CheckDependency( paths, global::ThirdPartyInstall.ThirdPartyDependency.Alloy3, out pkgName ) &&
+			if( m_alloyShaders3 && !ThirdPartyInstall.CheckDependency( paths, ThirdPartyInstall.ThirdPartyDependency.Alloy3, out pkgName ) &&
 				EditorUtility.DisplayDialog( "ValreVio Installation",
 				"The Convert Materials Tool requires the installation of a 'Alloy 3 Physical Shader Framework' support package in order to work correctly.\n\nDo you wish to install ValreVio 2 integration for Alloy 3 ?", "Yes", "No" ) )
 			{
@@ -448,21 +448,21 @@ namespace ValreVio
 				AssetDatabase.ImportPackage( pkgName, false );
 			}
 
-			if( m_uberShaders && !global::ThirdPartyInstall.CheckDependency( paths, global::ThirdPartyInstall.ThirdPartyDependency.UBER, out pkgName ) &&
+			if( m_uberShaders && !ThirdPartyInstall.CheckDependency( paths, ThirdPartyInstall.ThirdPartyDependency.UBER, out pkgName ) &&
 				EditorUtility.DisplayDialog( "ValreVio Installation",
 				"The Convert Materials Tool requires the installation of a 'UBER - Standard Shader Ultra' support package in order to work correctly.\n\nDo you wish to install ValreVio 2 integration for UBER ?", "Yes", "No" ) )
 			{
 				AssetDatabase.ImportPackage( pkgName, false );
 			}
 
-			if( m_luxShaders && !global::ThirdPartyInstall.CheckDependency( paths, global::ThirdPartyInstall.ThirdPartyDependency.Lux, out pkgName ) &&
+			if( m_luxShaders && !ThirdPartyInstall.CheckDependency( paths, ThirdPartyInstall.ThirdPartyDependency.Lux, out pkgName ) &&
 				EditorUtility.DisplayDialog( "ValreVio Installation",
 				"The Convert Materials Tool requires the installation of a 'Lux - physically based shader framework' support package in order to work correctly.\n\nDo you wish to install ValreVio 2 integration for Lux ?", "Yes", "No" ) )
 			{
 				AssetDatabase.ImportPackage( pkgName, false );
 			}
 
-			if( m_skyshopShaders && !global::ThirdPartyInstall.CheckDependency( paths, global::ThirdPartyInstall.ThirdPartyDependency.Skyshop, out pkgName ) &&
+			if( m_skyshopShaders && !ThirdPartyInstall.CheckDependency( paths, ThirdPartyInstall.ThirdPartyDependency.Skyshop, out pkgName ) &&
 				EditorUtility.DisplayDialog( "ValreVio Installation",
 				"The Convert Materials Tool requires the installation of a 'Skyshop: Image-Based Lighting Tools && Shaders' support package in order to work correctly.\n\nDo you wish to install ValreVio 2 integration for Skyshop ?", "Yes", "No" ) )
 			{

@@ -111,7 +111,7 @@ namespace ValreVio
 			}
 
 			string prog = transcoded ? "Transcoding.....  " : "Skipping.....  ";
-			m_progressBar.Update(prog + mat.name, (float)(i + 1) / (float)count);
+			m_progressBar.Update(prog + mat.name, (float)(i + 1) / count);
 			if (m_progressBar.Canceled) {
 				// Returning false tells the material iterator to stop.
 				return false;
