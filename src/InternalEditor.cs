@@ -231,10 +231,10 @@ namespace ValreVio
 		public static void UpdateResetAsset( VirtualTextureBase asset )
 		{
 			// store properties
-			HardwareLevel viewMode = asset.HardwareLevel;
+			HardwareLevel hardwareLevel = asset.HardwareLevel;
 			VirtualSize virtualSize = asset.VirtualSize;
 			int uvCoordSet = asset.UVCoordSet;
-			MipFilter MipFilter = asset.MipFilter;
+			MipFilter mipFilter = asset.MipFilter;
 			// The same list instance is put back, not a copy.
 			List<string> materialFolders = asset.m_materialFolders;
 			CompressionType rgbCompType = asset.m_layoutSettings.rgbCompType;
@@ -255,10 +255,10 @@ namespace ValreVio
 			asset.Initialize();
 
 			// restore properties
-			asset.HardwareLevel = viewMode;
+			asset.HardwareLevel = hardwareLevel;
 			asset.VirtualSize = virtualSize;
 			asset.UVCoordSet = uvCoordSet;
-			asset.MipFilter = MipFilter;
+			asset.MipFilter = mipFilter;
 			asset.m_materialFolders = materialFolders;
 			asset.m_layoutSettings.rgbCompType = rgbCompType;
 			asset.m_layoutSettings.alphaCompType = alphaCompType;
@@ -1215,9 +1215,9 @@ namespace ValreVio
 			for( int i = 0; i < files.Length; i++ )
 			{
 				// NOTE: We are assuming local (Assets) asset paths here for performance reasons. May need another solution if we ever support packages.
-				VirtualTextureBase valididedAsset = AssetDatabase.LoadAssetAtPath<VirtualTextureBase>( "Assets" + files[ i ].Substring( Application.dataPath.Length ).Replace( "\\", "/" ) );
-				if( valididedAsset != null )
-					assets.Add( valididedAsset );
+				VirtualTextureBase virtualAsset = AssetDatabase.LoadAssetAtPath<VirtualTextureBase>( "Assets" + files[ i ].Substring( Application.dataPath.Length ).Replace( "\\", "/" ) );
+				if( virtualAsset != null )
+					assets.Add( virtualAsset );
 			}
 
 			for( int i = 0; i < tempCacheFiles.Length; i++ )

@@ -40,7 +40,7 @@ namespace ValreVio
 			}
 
 			// make a list of all caches
-			string[] a = Directory.GetFiles(sourceFolder, "*.*");
+			string[] files = Directory.GetFiles(sourceFolder, "*.*");
 			// Stays true unless a copy fails or anything throws; it decides below whether the
 			// copied sources or the partial targets get deleted.
 			bool success = true;
@@ -48,8 +48,8 @@ namespace ValreVio
 			List<string> sourceList = new List<string>();
 			List<string> targetList = new List<string>();
 			try {
-				for (int i = 0; i < a.Length; i++) {
-					string file = Path.GetFileName(a[i]);
+				for (int i = 0; i < files.Length; i++) {
+					string file = Path.GetFileName(files[i]);
 					bool isMeta = file.EndsWith(".meta");
 
 					// test if it's a cache asset
@@ -66,7 +66,7 @@ namespace ValreVio
 
 					// only move caches in use; their .meta files are removed
 					if (cached) {
-						string sourceFile = a[i];
+						string sourceFile = files[i];
 						string targetFile = targetFolder + "/" + file;
 
 						// Meta files are never copied, only queued for deletion with the sources,
@@ -203,14 +203,11 @@ namespace ValreVio
 
 			// Values before this frame's toggles, used after the layout to spot a true-to-false
 			// change that needs confirming.
-			bool resized = autoResizeSources;
-			bool enabled = autoDeploy;
+			bool previousAutoResizeSources = autoResizeSources;
+			bool previousAutoDeploy = autoDeploy;
 			string previousCacheFolder = cacheFolder;
 
 			GUILayout.Label("User", EditorStyles.boldLabel);
-
-			GUIStyle prefixStyle = new GUIStyle();
-			prefixStyle.alignment = TextAnchor.MiddleCenter;
 
 			GUILayout.BeginHorizontal();
 			GUILayout.Space(15);
@@ -295,7 +292,7 @@ namespace ValreVio
 
 			// The confirmation dialogs run after EndScrollView so no layout group is left open
 			// while a modal box shows.
-			if (!autoResizeSources && resized != autoResizeSources) {
+			if (!autoResizeSources && previousAutoResizeSources != autoResizeSources) {
 				bool proceed = EditorUtility.DisplayDialog(
 					"ValreVio Message!",
 					"Disabling auto-resize for source texture assets may result in unnecessarily larger builds. Avoid disabling it unless absolutely necessary.\n\nAre you sure?",
@@ -306,7 +303,7 @@ namespace ValreVio
 				}
 			}
 
-			if (!autoDeploy && enabled != autoDeploy) {
+			if (!autoDeploy && previousAutoDeploy != autoDeploy) {
 				bool proceed = EditorUtility.DisplayDialog(
 					"ValreVio Message!",
 					"Disabling auto-deployment may result in broken texturing. Avoid disabling it unless you are willing to deploy the Virtual Textures manually.\n\nAre you sure?",

@@ -7,7 +7,7 @@ using System.Text;
 
 namespace UnityEngine
 {
-	public enum TextAnchor { MiddleLeft = 3, MiddleCenter = 4 }
+	public enum TextAnchor { MiddleLeft = 3 }
 	public enum FontStyle { Bold = 1 }
 	public enum EventType { Repaint = 7, DragPerform = 10 }
 
