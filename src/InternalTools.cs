@@ -117,10 +117,10 @@ namespace ValreVio
 			int count = 0;
 
 			foreach (GameObject go in objList) {
-				TextureCollector.FilterObjectType fotype = TextureCollector.FilterObject(go);
+				TextureCollector.FilterObjectType objectType = TextureCollector.FilterObject(go);
 				// Meshes get the layer if any one shared material passes the filter; the break
 				// stops the same object being counted twice.
-				if (fotype == TextureCollector.FilterObjectType.Mesh || fotype == TextureCollector.FilterObjectType.SkinnedMesh) {
+				if (objectType == TextureCollector.FilterObjectType.Mesh || objectType == TextureCollector.FilterObjectType.SkinnedMesh) {
 					foreach (Material mat in go.GetComponent<Renderer>().sharedMaterials) {
 						if (TextureCollector.FilterMaterial(mat, true)) {
 							go.layer = layer;
@@ -129,7 +129,7 @@ namespace ValreVio
 						}
 					}
 				}
-				else if (fotype == TextureCollector.FilterObjectType.Terrain) {
+				else if (objectType == TextureCollector.FilterObjectType.Terrain) {
 					// Terrains are judged only by their material template.
 					if (TextureCollector.FilterMaterial(go.GetComponent<Terrain>().materialTemplate, true)) {
 						go.layer = layer;
@@ -161,19 +161,19 @@ namespace ValreVio
 
 			// Two passes: count the named layers first to size the arrays, then fill them in layer
 			// order with each name and its layer number.
-			int nonEmptyDef = 0;
+			int namedLayerCount = 0;
 			for (int i = 0; i < 32; i++) {
-				nonEmptyDef += (string.IsNullOrEmpty(LayerMask.LayerToName(i)) ? 0 : 1);
+				namedLayerCount += (string.IsNullOrEmpty(LayerMask.LayerToName(i)) ? 0 : 1);
 			}
 
-			string[] layerDef = new string[nonEmptyDef];
-			int[] layerNumbers = new int[nonEmptyDef];
+			string[] layerNames = new string[namedLayerCount];
+			int[] layerNumbers = new int[namedLayerCount];
 			int index = 0;
 			for (int i = 0; i < 32; i++) {
 				string name = LayerMask.LayerToName(i);
 				if (!string.IsNullOrEmpty(name)) {
 					layerNumbers[index] = i;
-					layerDef[index++] = name;
+					layerNames[index++] = name;
 				}
 			}
 
@@ -181,7 +181,7 @@ namespace ValreVio
 			GUILayout.Space(m_baseMargin);
 			// The popup gives the layer number of the chosen name, whatever unnamed layers come
 			// before it.
-			m_layer = (LayerMask)EditorGUILayout.IntPopup((int)m_layer, layerDef, layerNumbers, GUILayout.Width(100));
+			m_layer = (LayerMask)EditorGUILayout.IntPopup((int)m_layer, layerNames, layerNumbers, GUILayout.Width(100));
 			GUILayout.Space(m_baseMargin);
 			GUILayout.EndVertical();
 

@@ -279,7 +279,7 @@ namespace ValreVio
 			int currIdx = 0;
 			int count = matList.Count;
 			float progress = 0.0f;
-			int roundProgress = 0;
+			int lastStep = 0;
 			try
 			{
 				foreach ( var key in matList )
@@ -306,13 +306,13 @@ namespace ValreVio
 					}
 
 					// update UI
-					progress = (float)currIdx / (float)( count - 1 );
+					progress = (float)currIdx / ( count - 1 );
 					// Progress is scaled to 0..500 so the UI refreshes at most about 500 times.
 					// Every 50 steps, for example at 50, 100 and 150, unused assets are purged.
-					int progr = Mathf.RoundToInt( ( progress ) * (float)500 );
-					if ( progr > roundProgress )
+					int step = Mathf.RoundToInt( progress * 500f );
+					if ( step > lastStep )
 					{
-						if ( progr % 50 == 0 )
+						if ( step % 50 == 0 )
 							EditorUtility.UnloadUnusedAssetsImmediate();
 
 						// update progress bar
@@ -321,7 +321,7 @@ namespace ValreVio
 						{
 							return false;
 						}
-						roundProgress = progr;
+						lastStep = step;
 					}
 					currIdx++;
 				}
@@ -417,13 +417,13 @@ namespace ValreVio
 			int currIdx = 0;
 			int count = m_materials.Count;
 			float progress = 0.0f;
-			int roundProgress = 0;
+			int lastStep = 0;
 
-			var sceneSet = asset.Collection;
+			var collection = asset.Collection;
 			var layers = asset.m_textureLayers;
 			var layerCount = layers.Length;
 
-			var sourceCombos = sceneSet.m_current;
+			var sourceCombos = collection.m_current;
 
 			// combos to restore
 			m_updatedPostProcessList = new Dictionary<string, TextureDesc>();
@@ -439,15 +439,15 @@ namespace ValreVio
 			Dictionary<string, TextureDesc> allTextures = new Dictionary<string, TextureDesc>();
 
 			// collect previous materials
-			foreach ( var scene in sourceCombos )
+			foreach ( var previous in sourceCombos )
 			{
-				foreach ( var mat in scene.m_materials )
+				foreach ( var mat in previous.m_materials )
 				{
-					m_previousMats[ mat ] = scene.SignatureHash;
+					m_previousMats[ mat ] = previous.SignatureHash;
 				}
 				// Previous combos lose their material lists here. Reused combos are then refilled
 				// below with only the materials still mapping to them; a cancel gives the lists back.
-				scene.m_materials.Clear();
+				previous.m_materials.Clear();
 			}
 
 			// compare material signatures
@@ -574,34 +574,34 @@ namespace ValreVio
 				if ( !skip )
 					combo.m_materials.Add( guid );
 
-				progress = (float)currIdx / (float)( count - 1 );
-				int progr = Mathf.RoundToInt( ( progress ) * (float)500 );
-				if ( progr > roundProgress )
+				progress = (float)currIdx / ( count - 1 );
+				int step = Mathf.RoundToInt( progress * 500f );
+				if ( step > lastStep )
 				{
-					if ( progr % 50 == 0 )
+					if ( step % 50 == 0 )
 						EditorUtility.UnloadUnusedAssetsImmediate();
 
 					// update progress bar
 					m_progressBar.Update( "Collecting.....  " + currIdx + " of " + count, 0.5f + progress * 0.5f, ref canceled );
 					if ( canceled )
 					{
-						foreach ( var scene in sourceCombos )
+						foreach ( var previous in sourceCombos )
 						{
-							scene.m_materials.Clear();
+							previous.m_materials.Clear();
 							foreach ( var mat in m_previousMats )
 							{
-								if ( mat.Value == scene.SignatureHash )
-									scene.m_materials.Add( mat.Key );
+								if ( mat.Value == previous.SignatureHash )
+									previous.m_materials.Add( mat.Key );
 							}
 						}
 						return false;
 					}
-					roundProgress = progr;
+					lastStep = step;
 				}
 				currIdx++;
 			}
 
-			m_updatedCollection = new TextureCollection( sceneSet.m_current );
+			m_updatedCollection = new TextureCollection( collection.m_current );
 			m_updatedCollection.Update( currCombos );
 
 			// collect restore list
@@ -625,9 +625,9 @@ namespace ValreVio
 			// track newly mapped materials
 			foreach ( TextureCombo combo in m_updatedCollection.m_current )
 			{
-				foreach ( var str in combo.m_materials )
+				foreach ( var guid in combo.m_materials )
 				{
-					m_currentMats[ str ] = combo.SignatureHash;
+					m_currentMats[ guid ] = combo.SignatureHash;
 				}
 			}
 
