@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using UnityEditor;
 using UnityEngine;
-using ValreVio;
 
 namespace ValreVio
 {
@@ -338,12 +337,12 @@ namespace ValreVio
 
 			if (gui != null && view != null)
 			{
-				PropertyInfo _current = gui.GetProperty("current", BindingFlags.Static | BindingFlags.Public);
-				FieldInfo _rect = view.GetField("m_Position", BindingFlags.NonPublic | BindingFlags.Instance);
-				var guiview = _current != null ? _current.GetValue(null, null) : null;
-				if (_rect != null && guiview != null)
+				PropertyInfo currentProperty = gui.GetProperty("current", BindingFlags.Static | BindingFlags.Public);
+				FieldInfo positionField = view.GetField("m_Position", BindingFlags.NonPublic | BindingFlags.Instance);
+				var guiview = currentProperty != null ? currentProperty.GetValue(null, null) : null;
+				if (positionField != null && guiview != null)
 				{
-					return (Rect)_rect.GetValue(guiview);
+					return (Rect)positionField.GetValue(guiview);
 				}
 			}
 
@@ -450,12 +449,11 @@ namespace ValreVio
 							asset.m_editUVCoordSet = EditorGUILayout.IntPopup("UV Coord Set", asset.m_editUVCoordSet, uvSetOptions, uvSetValues);
 							EditorGUILayout.Separator();
 
-							// The name is reversed from its use: true means Update is not allowed.
 							// Update is greyed out when any edit field differs from the applied
 							// value, or when the asset is neither dirty nor has a matching page
 							// file signature, or when it fails the consistency check. Rebuild is
 							// always enabled.
-							bool isDirty =
+							bool updateDisabled =
 								asset.HardwareLevel != asset.m_editHardwareLevel ||
 								asset.VirtualSize != asset.m_editVirtualSize ||
 								asset.MipFilter != asset.m_editMipFilter ||
@@ -468,7 +466,7 @@ namespace ValreVio
 								asset.UseSpecular != asset.m_layoutSettings.editUseSpecular ||
 								!(asset.Dirty || asset.CheckPageFileSignature()) || !asset.CheckConsistency();
 
-							if (isDirty)
+							if (updateDisabled)
 							{
 								GUI.enabled = false;
 							}
@@ -483,7 +481,7 @@ namespace ValreVio
 
 								// GUI.enabled must be turned back on right after the Update
 								// button, so that Rebuild and every control below it stay usable.
-								if (isDirty)
+								if (updateDisabled)
 								{
 									GUI.enabled = true;
 								}
@@ -608,14 +606,14 @@ namespace ValreVio
 							}
 
 							GUILayout.BeginHorizontal();
-							LayoutPreset p = presetValues[ EditorGUILayout.IntPopup( "Layout Preset", selectedPreset, displayPresetOptions, presetValuesInt ) ];
+							LayoutPreset preset = presetValues[ EditorGUILayout.IntPopup( "Layout Preset", selectedPreset, displayPresetOptions, presetValuesInt ) ];
 							// Picking a different preset replaces every layer setting with that
 							// preset's defaults. Any edits made to the earlier layout are
 							// discarded.
-							if (p != asset.m_editLayoutPreset)
+							if (preset != asset.m_editLayoutPreset)
 							{
-								asset.m_editLayoutPreset = p;
-								asset.m_editLayoutSettings = new LayoutSettings(p);
+								asset.m_editLayoutPreset = preset;
+								asset.m_editLayoutSettings = new LayoutSettings(preset);
 								EditorUtility.SetDirty(asset);
 							}
 							GUILayout.EndHorizontal();
@@ -654,12 +652,12 @@ namespace ValreVio
 
 				EditorGUILayout.Separator();
 
-				float yy;
+				float materialsTop;
 				GUILayout.BeginHorizontal();
 				{
 					GUILayout.Space(15);
-					var fnRect = GUILayoutUtility.GetLastRect();
-					yy = fnRect.y;
+					var lastRect = GUILayoutUtility.GetLastRect();
+					materialsTop = lastRect.y;
 					currentFoldout = EditorGUILayout.Foldout(CustomUIState.GetFoldout("Asset.Materials", true), " Materials", CustomUIStyles.TitleBarStyle);
 					GUILayout.Space(5);
 				}
@@ -675,22 +673,22 @@ namespace ValreVio
 						{
 							GUILayout.BeginVertical(EditorStyles.textField);
 							{
-								bool currentFoldout2;
+								bool foldersFoldout;
 								GUILayout.BeginHorizontal();
 								{
 									var texFolder = EditorGUIUtility.FindTexture("Folder Icon");
-									currentFoldout2 = CustomUIState.GetFoldout("Asset.Materials.Folders", true);
+									foldersFoldout = CustomUIState.GetFoldout("Asset.Materials.Folders", true);
 									if (GUILayout.Button(texFolder, EditorStyles.label, GUILayout.Width(18), GUILayout.Height(18)))
 									{
-										currentFoldout2 = !currentFoldout2;
+										foldersFoldout = !foldersFoldout;
 									}
 									if (GUILayout.Button("Search Folders", EditorStyles.label, GUILayout.Width(150)))
 									{
-										currentFoldout2 = !currentFoldout2;
+										foldersFoldout = !foldersFoldout;
 									}
 
 									GUILayout.FlexibleSpace();
-									if (currentFoldout2 && asset.m_materialFolders.Count > 0)
+									if (foldersFoldout && asset.m_materialFolders.Count > 0)
 									{
 										GUILayout.Label("Brw Sub", CustomUIStyles.SmallTopLabelStyle);
 									}
@@ -699,7 +697,7 @@ namespace ValreVio
 
 								GUILayout.Space(2);
 
-								if (CustomUIState.SetFoldout("Asset.Materials.Folders", currentFoldout2))
+								if (CustomUIState.SetFoldout("Asset.Materials.Folders", foldersFoldout))
 								{
 									int folderToRemove = -1;
 									int folderToAdd = -1;
@@ -756,7 +754,7 @@ namespace ValreVio
 									var bottom = r.y + r.height;
 									// The drop zone spans the full screen width, from the
 									// Materials header down to the bottom of the folder list.
-									var dragRect = new Rect(0, yy, Screen.width, bottom - yy);
+									var dragRect = new Rect(0, materialsTop, Screen.width, bottom - materialsTop);
 									bool mouseOverWindow = dragRect.Contains(Event.current.mousePosition);
 
 									// Copy is set as the default drag feedback. It is set to
@@ -794,26 +792,26 @@ namespace ValreVio
 
 							GUILayout.BeginVertical(EditorStyles.textField);
 							{
-								bool currentFoldout3;
+								bool currentMaterialsFoldout;
 								GUILayout.BeginHorizontal();
 								{
 									var texMat = EditorGUIUtility.FindTexture("Material Icon");
 									var countMat = asset.Collection.GetCurrentMaterialCount();
-									currentFoldout3 = CustomUIState.GetFoldout("Asset.Materials.Current", false);
+									currentMaterialsFoldout = CustomUIState.GetFoldout("Asset.Materials.Current", false);
 									if (GUILayout.Button(texMat, EditorStyles.label, GUILayout.Width(18), GUILayout.Height(18)))
 									{
-										currentFoldout3 = !currentFoldout3;
+										currentMaterialsFoldout = !currentMaterialsFoldout;
 									}
 									if (GUILayout.Button("Current (" + countMat + ")", EditorStyles.label, GUILayout.Width(150)))
 									{
-										currentFoldout3 = !currentFoldout3;
+										currentMaterialsFoldout = !currentMaterialsFoldout;
 									}
 								}
 								GUILayout.EndHorizontal();
 
 								GUILayout.Space(2);
 
-								if (CustomUIState.SetFoldout("Asset.Materials.Current", currentFoldout3))
+								if (CustomUIState.SetFoldout("Asset.Materials.Current", currentMaterialsFoldout))
 								{
 								}
 							}
@@ -869,26 +867,26 @@ namespace ValreVio
 							// Sums the compressed size in KB with the page file header length
 							// shifted down by 10, which converts bytes to KB. For example, 2048 KB
 							// plus a 1 MB header (1048576 >> 10 = 1024) gives 3072 KB.
-							long headerSize = (asset.CompressedSizeKB + (asset.PageFile.HeaderLength >> 10));
+							long totalSizeKB = (asset.CompressedSizeKB + (asset.PageFile.HeaderLength >> 10));
 							// The KB total shifted right by 10 gives whole MB and drops the
 							// remainder. It picks the unit: more than 1024 MB shows GB, more than
 							// 1024 KB shows MB, and anything else shows KB.
-							long headerMB = headerSize >> 10;
+							long totalSizeMB = totalSizeKB >> 10;
 							string txtSize = "";
-							if (headerMB > 1024)
+							if (totalSizeMB > 1024)
 							{
 								// GB is worked out from the truncated MB value, so the fraction
 								// below 1 MB is lost. For example, 3,145,727 KB gives 3071 MB and
 								// shows as 3.00 GB.
-								txtSize = string.Format("{0:0.00} GB", (headerMB / 1024.0f));
+								txtSize = string.Format("{0:0.00} GB", (totalSizeMB / 1024.0f));
 							}
-							else if (headerSize > 1024)
+							else if (totalSizeKB > 1024)
 							{
-								txtSize = string.Format("{0:0.00} MB", (headerSize / 1024.0f));
+								txtSize = string.Format("{0:0.00} MB", (totalSizeKB / 1024.0f));
 							}
 							else
 							{
-								txtSize = string.Format("{0} KB", headerSize);
+								txtSize = string.Format("{0} KB", totalSizeKB);
 							}
 
 							double currentCompression = 1.0;
@@ -896,7 +894,7 @@ namespace ValreVio
 							// dividing by zero. The text then reads "1.0 to 1 [100.00 %]".
 							if (asset.CompressedSizeKB > Mathf.Epsilon)
 							{
-								currentCompression = (double)asset.UncompressedSizeKB / (double)asset.CompressedSizeKB;
+								currentCompression = (double)asset.UncompressedSizeKB / asset.CompressedSizeKB;
 							}
 							// The percentage is the compressed size as a share of the uncompressed
 							// size. For example, 4096 KB packed into 1024 KB gives "4.0 to 1
