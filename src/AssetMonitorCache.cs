@@ -78,9 +78,6 @@ namespace ValreVio
 					// key.
 					Add( path, guid, crc, timeStamp );
 				}
-
-				reader.Close();
-				fileStream.Close();
 			}
 			catch( System.Exception ) { }
 			finally
