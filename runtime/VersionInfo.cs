@@ -56,7 +56,7 @@ namespace ValreVio
 
 		public static string StaticToString()
 		{
-			return Major + "." + Minor + "." + Release;
+			return Current.ToString();
 		}
 	}
 }
